@@ -1,14 +1,9 @@
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
-using Sims3.Gameplay.Objects.Appliances;
 using Sims3.Gameplay.Objects.Electronics;
-using Sims3.Gameplay.Objects.RabbitHoles;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Objects.Vehicles.Script;
-using Sims3.Gameplay.ActorSystems;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;

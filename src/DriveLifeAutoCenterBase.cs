@@ -828,14 +828,14 @@ namespace VelvaLia.DriveLife {
                     // minute apart. Any failed check ends the trip as a failure; the phase never
                     // falls back to the arrival logic.
                     if (mParkedAwaitingStability) {
-                        bool seated = IsStillSeatedInCar(GetActorPostureName(mActor))
+                        bool stillSeated = IsStillSeatedInCar(GetActorPostureName(mActor))
                             || IsActorParentedToCar(mActor, mCar);
-                        bool physical = !seated && DriveLifeAutoCenterBase.VerifyPhysicalParking(mCar, parking);
+                        bool physical = !stillSeated && DriveLifeAutoCenterBase.VerifyPhysicalParking(mCar, parking);
                         bool queryPresent = CarStillInWorldQuery(mCar);
                         bool inventoryKnown = DriveLifeController.TryGetInventoryFlag(mCar, out bool inventoryForStability);
                         DriveLifeController.RideLog("SERVICE PARK STABILITY role=" + mRole
                             + " check=" + mStableChecks + " routeDone=" + mRouteDone
-                            + " physical=" + physical + " seated=" + seated + " queryPresent=" + queryPresent
+                            + " physical=" + physical + " seated=" + stillSeated + " queryPresent=" + queryPresent
                             + " invKnown=" + inventoryKnown + " inventory=" + inventoryForStability
                             + " destroyed=" + mCar.HasBeenDestroyed
                             + " lot=" + (mCar.LotCurrent == null ? "none" : mCar.LotCurrent.LotId.ToString())

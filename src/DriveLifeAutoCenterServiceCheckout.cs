@@ -2,13 +2,9 @@ using System;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Objects.Plumbing;
-using Sims3.Gameplay.Objects.RabbitHoles;
-using Sims3.Gameplay.Socializing;
 using Sims3.SimIFace;
 using Sims3.UI;
 

@@ -5,17 +5,12 @@ using System.Text;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.ActorSystems;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
-using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.Objects.RabbitHoles;
 using Sims3.Gameplay.Objects.Vehicles;
 using Sims3.Gameplay.EventSystem;
-using Sims3.Gameplay.MiniSims;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;
@@ -96,7 +91,7 @@ namespace VelvaLia.DriveLife
             Lot lot)
         {
             CarOwnable car = GetParkedAutoCenterCustomerCar(
-                 DriveLifeServiceKind.Repair);
+                 3);
             if (car == null || !IsAutoCenterPersonalRepairActive(car))
             {
                 return false;

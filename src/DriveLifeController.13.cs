@@ -4,22 +4,15 @@ using System.Reflection;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.ActorSystems;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
-using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Planning;
-using Sims3.Gameplay.Roles;
 using Sims3.Gameplay.Services;
-using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.UI.Hud;
 
 namespace VelvaLia.DriveLife
 {

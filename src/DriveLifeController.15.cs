@@ -6,24 +6,16 @@ using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
-using Sims3.Gameplay.Autonomy;
-using Sims3.Gameplay.Careers;
 using Sims3.Gameplay.Services;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
-using Sims3.Gameplay.Objects.Appliances;
-using Sims3.Gameplay.Objects.Gardening;
-using Sims3.Gameplay.Objects.Miscellaneous;
 using Sims3.Gameplay.Objects.Vehicles;
 using Sims3.Gameplay.ObjectComponents;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
-using Sims3.SimIFace.Enums;
 using Sims3.SimIFace.CAS;
 using Sims3.UI;
 using Sims3.UI.CAS;
-using Sims3.UI.Controller;
 
 namespace VelvaLia.DriveLife
 {

@@ -161,7 +161,7 @@ namespace VelvaLia.DriveLife
         public static bool CanStartNormalTrip(CarOwnable car)
         {
             VehicleState state = GetOrCreateState(car);
-            if (state == null || state.PaidServiceRole != ServiceRole.None || IsAutoCenterServicePaymentPending(car)) return false;
+            if (state == null || state.PaidServiceRole != 0 || IsAutoCenterServicePaymentPending(car)) return false;
             bool repairStateChanged = false;
             // Values below the reserve are raised to it and the tooltip is refreshed, so every
             // reader sees a stored value of at least the floor.

@@ -1,6 +1,5 @@
 using System;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.ActorSystems;
 using Sims3.Gameplay.Core;
 using Sims3.SimIFace;
 

@@ -5,25 +5,14 @@ using System.Reflection;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.EventSystem;
 using Sims3.Gameplay.Interactions;
-using Sims3.Gameplay.Objects.Appliances;
-using Sims3.Gameplay.Objects.FoodObjects;
-using Sims3.Gameplay.Objects.Gardening;
-using Sims3.Gameplay.Objects.Hobbies;
-using Sims3.Gameplay.Objects.RabbitHoleObjects;
-using Sims3.Gameplay.Objects.Pets;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.UI.Hud;
-using Sims3.UI.Controller;
 
 namespace VelvaLia.DriveLife {
     public partial class DriveLifeController {

@@ -9,13 +9,10 @@ using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Pools;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.Gameplay.EventSystem;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.UI.Hud;
 
 namespace VelvaLia.DriveLife
 {

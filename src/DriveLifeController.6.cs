@@ -3,75 +3,21 @@ using System.Collections.Generic;
 using System.Reflection;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
-using Sims3.Gameplay.ActiveCareer;
-using Sims3.Gameplay.ActorSystems;
-using Sims3.Gameplay.ActorSystems.Children;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.CAS;
-using Sims3.Gameplay.Careers;
 using Sims3.Gameplay.Core;
-using Sims3.Gameplay.EAThrone;
-using Sims3.Gameplay.Enums;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Interfaces;
-using Sims3.Gameplay.Localization;
-using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.Objects.Appliances;
-using Sims3.Gameplay.Objects.Cooking;
 using Sims3.Gameplay.Objects.Electronics;
-using Sims3.Gameplay.Objects.Gardening;
-using Sims3.Gameplay.Objects.HobbiesSkills;
-using Sims3.Gameplay.Objects.Lighting;
-using Sims3.Gameplay.Objects.Miscellaneous;
-using Sims3.Gameplay.Objects.Plumbing;
-using Sims3.Gameplay.Objects.RabbitHoles;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Queries;
 using Sims3.Gameplay.Services;
 using Sims3.Gameplay.ThoughtBalloons;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
-using Sims3.Metadata;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.Situations;
-using SSimController = VelvaLia.Mods.Sims.SimController;
-using STunedSim = VelvaLia.Mods.Sims.TunedSim;
-using STunedSimClassifier = VelvaLia.Mods.Sims.TunedSimClassifier;
 
 namespace VelvaLia.DriveLife {
     public partial class DriveLifeController {
-        public const float DirtyCarFineThreshold = 30f;
-        private const string kAutoCenterEngineJob = "WorkOnEngine";
-        private const string kAutoCenterBodyJob = "WorkOnBody";
-        private const string kAutoCenterWaxJob = "WaxCar";
-        private const string kAutoCenterRevJob = "RevEngine";
-        private static long sAutoCenterFounderDeskPushAt;
-
-        [PersistableStatic]
-        private static bool sAutoCenterRepairPayrollMigrated;
-        [PersistableStatic]
-        private static ulong sAutoCenterPayrollMasterId;
-        [PersistableStatic]
-        private static long sAutoCenterPayrollMasterLastTick;
-        [PersistableStatic]
-        private static long sAutoCenterPayrollMasterWorkedTicks;
-        [PersistableStatic]
-        private static int sAutoCenterPayrollMasterOwed;
-        [PersistableStatic]
-        private static ulong sAutoCenterPayrollPlayerId;
-        [PersistableStatic]
-        private static long sAutoCenterPayrollPlayerLastTick;
-        [PersistableStatic]
-        private static long sAutoCenterPayrollPlayerWorkedTicks;
-        [PersistableStatic]
-        private static int sAutoCenterPayrollPlayerOwed;
-        private static long sAutoCenterMasterDutyNextLogAt;
-        private static readonly Dictionary<Type, Dictionary<string, InteractionDefinition>> sAutoCenterStoreDefinitions =
-            new Dictionary<Type, Dictionary<string, InteractionDefinition>>();
-
         /// <summary>
         /// The snapshot has the current interaction first, followed by queued, running and
         /// transition entries. Failures leave a partial list rather than throwing.
@@ -326,11 +272,11 @@ namespace VelvaLia.DriveLife {
                     return;
                 }
 
-                bool queued = QueueAutoCenterEaInteraction(founder, computer,
+                bool queued = QueueAutoCenterEaInteraction(founder, computer, new string[] {
                     "Sims3.Gameplay.Objects.Electronics.Computer+BrowseWeb",
                     "BrowseWeb",
                     "Sims3.Gameplay.Objects.Electronics.Computer+UseComputer",
-                    "UseComputer");
+                    "UseComputer" });
                 // The timestamp is set even if queuing failed. A failing push is therefore retried
                 // at most once a minute.
                 sAutoCenterFounderDeskPushAt = now;

@@ -7,30 +7,15 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Sims3.SimIFace;
 using Sims3.SimIFace.CAS;
-using Sims3.SimIFace.Enums;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
-using Sims3.Gameplay.ActiveCareer.ActiveCareers;
-using Sims3.Gameplay.ActorSystems;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Controllers;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interactions;
-using Sims3.Gameplay.Objects;
-using Sims3.Gameplay.Objects.Environment;
-using Sims3.Gameplay.Objects.Miscellaneous;
-using Sims3.Gameplay.Objects.RabbitHoles;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Thumbnails;
-using Sims3.Gameplay.UI;
-using Sims3.Gameplay.Visas;
 using Sims3.UI;
-using Sims3.UI.Controller;
 using Sims3.UI.CAS;
-using Sims3.UI.Hud;
-using SimsLightning;
 
 namespace VelvaLia.DriveLife {
     public partial class DriveLifeController {

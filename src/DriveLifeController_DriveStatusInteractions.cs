@@ -3,22 +3,17 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using Sims3.Gameplay;
+using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.EventSystem;
 using Sims3.Gameplay.Interactions;
 using Sims3.Gameplay.Objects.Electronics;
-using Sims3.Gameplay.Objects.Miscellaneous;
 using Sims3.Gameplay.Objects.Vehicles;
 using Sims3.Gameplay.Services;
-using Sims3.Gameplay.Socializing;
-using Sims3.Gameplay.UI;
 using Sims3.Gameplay.Utilities;
 using Sims3.SimIFace;
 using Sims3.UI;
-using Sims3.UI.Controller;
-using Sims3.UI.Hud;
 
 namespace VelvaLia.DriveLife
 {

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
 using Sims3.Gameplay.Interfaces;
@@ -17,6 +16,7 @@ using AlarmHandle = Sims3.Gameplay.Utilities.AlarmHandle;
 using UtilityAlarmManager = Sims3.Gameplay.Utilities.AlarmManager;
 using UtilityAlarmType = Sims3.Gameplay.Utilities.AlarmType;
 using UtilityTimeUnit = Sims3.Gameplay.Utilities.TimeUnit;
+using RouteDestinations = Sims3.SimIFace.RouteDestinations;
 
 namespace VelvaLia.DriveLife
 {
@@ -235,7 +235,7 @@ namespace VelvaLia.DriveLife
     {
       CarOwnable targetOwnable = Target;
       Sim actor = Actor;
-      Car car = targetOwnable;
+      CarOwnable car = targetOwnable;
       if (targetOwnable == null || actor == null || car == null)
         return false;
       // A car already driven by a different sim is refused. The actor may already be seated as

@@ -2,104 +2,11 @@ namespace VelvaLia.DriveLife
 {
     using Sims3.Gameplay.Abstracts;
     using Sims3.Gameplay.Actors;
-    using Sims3.Gameplay.Autonomy;
     using Sims3.Gameplay.Interactions;
     using Sims3.Gameplay.Objects.Miscellaneous.BelrotixDriveLife;
     using Sims3.Gameplay.Objects.Vehicles;
     using Sims3.SimIFace;
 
-    /// <summary>
-    /// Base for paying for a service by clicking a parked car at the auto center. Each subclass
-    /// supplies only the role number, which picks the service that DriveLifeController charges for.
-    /// </summary>
-    public abstract class DriveLifePayServiceOnEquipment : Interaction<Sim, GameObject>
-    {
-        /// <summary>
-        /// Service code passed to DriveLifeController. The subclasses use 1 for refueling and 2 for
-        /// washing, and the same numbers appear in the founder actions, so a number must mean the
-        /// same service in both places.
-        /// </summary>
-        protected abstract int Role
-        {
-            get;
-        }
-
-        public override bool Run()
-        {
-            // The target is checked again on run because it may no longer be a parked car at the
-            // auto center by the time the queued interaction starts.
-            if (!DriveLifeController.IsAutoCenterParkedCar(this.Target))
-            {
-                return false;
-            }
-            return DriveLifeController.RunAutoCenterServicePayment(this.Actor, this.Role);
-        }
-
-        protected static bool Can(Sim actor, GameObject target, bool autonomous, int role)
-        {
-            // Shared menu test for every pay-on-equipment action. It is never offered to
-            // autonomous sims, so a payment happens only when the player picks it.
-            return !autonomous && DriveLifeController.IsAutoCenterParkedCar(target)
-                && DriveLifeController.CanPayAutoCenterService(actor, role);
-        }
-    }
-    public sealed class DriveLifePayFuelOnEquipment : DriveLifePayServiceOnEquipment
-    {
-        protected override int Role
-        {
-            get
-            {
-                return 1;
-            }
-        }
-        public static readonly InteractionDefinition Singleton = new Definition();
-
-        [DoesntRequireTuning]
-        private sealed class Definition : InteractionDefinition<Sim, GameObject, DriveLifePayFuelOnEquipment>, IHasTraitIcon, IHasMenuPathIcon, IOverridesVisualType
-        {
-            ResourceKey IHasTraitIcon.GetTraitIcon(Sim actor, GameObject target)
-            {
-                return DriveLifeMenuIcon.Key;
-            }
-
-            ResourceKey IHasMenuPathIcon.GetPathIcon(Sim actor, GameObject target)
-            {
-                return DriveLifeMenuIcon.Key;
-            }
-
-            InteractionVisualTypes IOverridesVisualType.GetVisualType
-            {
-                get
-                {
-                    return InteractionVisualTypes.RadialUse;
-                }
-            }
-
-            /// <summary>
-            /// Every auto center action shares this submenu path, so they all appear grouped
-            /// together under one entry in the pie menu.
-            /// </summary>
-            public override string[] GetPath(bool isFemale)
-            {
-                return new string[]
-                {
-                    DriveText.L("Автомастерская...", "Auto Center...")
-                };
-            }
-
-            public override string GetInteractionName(Sim actor, GameObject target, InteractionObjectPair pair)
-            {
-                return DriveText.L("Оплатить заправку", "Pay for Refueling");
-            }
-
-            public override bool Test(Sim actor, GameObject target, bool autonomous, ref GreyedOutTooltipCallback callback)
-            {
-                // The role passed here is the same value that Role returns, so that the test and
-                // the run check the same service.
-                return DriveLifePayServiceOnEquipment.Can(actor, target, autonomous, 1);
-            }
-        }
-    }
     public sealed class DriveLifePayWashOnEquipment : DriveLifePayServiceOnEquipment
     {
         protected override int Role

@@ -5,23 +5,17 @@ using System.Collections.Generic;
 using System.Globalization;
 using Sims3.UI;
 using Sims3.SimIFace;
-using Sims3.Metadata;
 using Sims3.Gameplay;
 using Sims3.Gameplay.Abstracts;
 using Sims3.Gameplay.Actors;
 using Sims3.Gameplay.CAS;
 using Sims3.Gameplay.Core;
-using Sims3.Gameplay.Objects;
 using Sims3.Gameplay.EventSystem;
 using Sims3.Gameplay.Utilities;
 using Sims3.Gameplay.Interactions;
-using Sims3.Gameplay.Autonomy;
 using Sims3.Gameplay.ObjectComponents;
-using Sims3.Gameplay.RealEstate;
 using Sims3.Gameplay.Objects.Vehicles;
-using Sims3.Gameplay.Objects.Appliances;
 using Sims3.Gameplay.Objects.Electronics;
-using Sims3.Gameplay.Seasons;
 
 using Sims3.Gameplay.Objects.Miscellaneous.BelrotixDriveLife;
 
@@ -52,9 +46,9 @@ namespace VelvaLia.DriveLife
         [Tunable]
         public static int kFuelCanisterPrice = 150;
         [Tunable]
-        public static float kEmergencyFuelReserve = 1f;
+        public static float kEmergencyFuelReserve = 2f;
         [Tunable]
-        public static float kEmergencyConditionReserve = 1f;
+        public static float kEmergencyConditionReserve = 2f;
         [Tunable]
         public static float kFuelPercentPerWorldUnit = 0.043913641f;
         /// <summary>
@@ -94,9 +88,9 @@ namespace VelvaLia.DriveLife
         [Tunable]
         public static float kCleanlinessWeatherSnowHeavy = 2f;
         [PersistableStatic]
-        public static DriveLifePersistedData sPersistedData;
+        public static DriveLifePersistedData sPersistedData = new DriveLifePersistedData();
         [PersistableStatic]
-        public static List<VehicleState> sVehicleStates;
+        public static List<VehicleState> sVehicleStates = new List<VehicleState>();
         /// <summary>
         /// Auto centre identities and ages are saved as plain ids and ints. The unsaved hydration
         /// flag marks whether they have been turned back into live objects in this session.
@@ -104,17 +98,17 @@ namespace VelvaLia.DriveLife
         [PersistableStatic] private static ulong sSavedAutoCenterLotId, sSavedAutoCenterFounderId, sSavedAutoCenterMasterId, sSavedAutoCenterPlayerMechanicId; [PersistableStatic] private static int sSavedAutoCenterFounderAge, sSavedAutoCenterMasterAge; private static bool sAutoCenterPersistenceHydrated;
         private static SceneMgrWindow sSceneWindow;
         private static CarOwnable sHoveredCar;
-        private static string sHoveredOriginalName;
+        private static string sHoveredOriginalName = "";
         private static bool sHoverNameApplied;
         private static bool sTooltipReapplyScheduled;
         private static bool sErrorLogged;
-        private static string sCleanTooltipText;
+        private static string sCleanTooltipText = "";
         private static CarOwnable sTooltipCleanupCar;
-        private static Dictionary<string, string> sOriginalCarNames;
-        private static Dictionary<Inventory, bool> sFuelCanisterInventoryBusy;
-        private static Dictionary<Inventory, bool> sFuelCanisterInventoryQueued;
-        private static Dictionary<ObjectGuid, DirtyCarTravelSample> sDirtyCarTravelSamples;
-        private static AlarmHandle sDirtyCarFineAlarm;
+        private static Dictionary<string, string> sOriginalCarNames = new Dictionary<string, string>();
+        private static Dictionary<Inventory, bool> sFuelCanisterInventoryBusy = new Dictionary<Inventory, bool>();
+        private static Dictionary<Inventory, bool> sFuelCanisterInventoryQueued = new Dictionary<Inventory, bool>();
+        private static Dictionary<ObjectGuid, DirtyCarTravelSample> sDirtyCarTravelSamples = new Dictionary<ObjectGuid, DirtyCarTravelSample>();
+        private static AlarmHandle sDirtyCarFineAlarm = AlarmHandle.kInvalidHandle;
         private static Household sDirtyFineFundsHousehold;
         private static bool sDirtyFineCollecting;
         private static bool sDirtyFineCollectionQueued;
@@ -123,32 +117,35 @@ namespace VelvaLia.DriveLife
         /// state tell whether it belongs to the current world.
         /// </summary>
         private static long sDirtyFineRuntimeEpoch;
-        private static List<string> sDirtyFineNotices;
+        private static List<string> sDirtyFineNotices = new List<string>();
         private static ulong sDirtyFineNoticeHouseholdId;
         private static bool sDirtyFineNoticeQueued;
-        private static Dictionary<string, string> sCleanlinessMaterialStates;
-        private static Dictionary<string, bool> sCleanlinessMaterialUnsupported;
-        private static Dictionary<string, List<InteractionObjectPair>> sBlockedStockTravel;
+        private static Dictionary<string, string> sCleanlinessMaterialStates = new Dictionary<string, string>();
+        private static Dictionary<string, bool> sCleanlinessMaterialUnsupported = new Dictionary<string, bool>();
+        private static Dictionary<string, List<InteractionObjectPair>> sBlockedStockTravel = new Dictionary<string, List<InteractionObjectPair>>();
         private static readonly Dictionary<CarOwnable, int> sPendingAutoCenterPayments = new Dictionary<CarOwnable, int>(); private static readonly Dictionary<Sim, List<InteractionObjectPair>> sAutoCenterCustomerTravelHidden = new Dictionary<Sim, List<InteractionObjectPair>>(); private static readonly Dictionary<Sim, AutoCenterCustomerQueueGuard> sAutoCenterCustomerQueueGuards = new Dictionary<Sim, AutoCenterCustomerQueueGuard>(); private static readonly Dictionary<string, bool> sAutoCenterWashJetRunning = new Dictionary<string, bool>();
         [Tunable] public static float kAutoCenterWashJetRadius = 1.35f;
-        [Tunable] public static float kAutoCenterPersonalRepairMinutes = 20f; [Tunable] public static int kAutoCenterPersonalRepairPricePerPercent = 35; [Tunable] public static int kAutoCenterPaintPrice = 900; [Tunable] public static float kAutoCenterPaintMinutes = 45f;
+        [Tunable] public static float kAutoCenterPersonalRepairMinutes = 240f; [Tunable] public static int kAutoCenterPersonalRepairPricePerPercent = 35; [Tunable] public static int kAutoCenterPaintPrice = 3500; [Tunable] public static float kAutoCenterPaintMinutes = 180f;
         private static long sAutoCenterPaintPushAt;
         private static long sAutoCenterPersonalRepairPushAt; private static ulong sAutoCenterPersonalRepairLastStageCarId; private static int sAutoCenterPersonalRepairLastStage;
         private static long sAutoCenterWashParkingWarningAt;
-        [Tunable] public static int kTaxiFareFlat = 50;
+        /// <summary>
+        /// The flat taxi fare is set to the same amount as the dirty car fine.
+        /// </summary>
+        [Tunable] public static int kTaxiFareFlat = DirtyCarFineAmount;
         private static EventListener sTaxiUsedVehicleListener; private static readonly Dictionary<ulong, long> sTaxiFareRecentByVehicle = new Dictionary<ulong, long>();
         private static EventListener sBoughtObjectListener, sInventoryObjectAddedListener;
         private static EventListener sAutoCenterMasterDeathListener, sAutoCenterMasterAgeListener, sAutoCenterMasterInstantiatedListener;
-        private static AlarmHandle sAutoCenterStaffProtectionAlarm, sAutoCenterWorkAlarm, sAutoCenterAccessAlarm;
-        private static Dictionary<ulong, long> sAutoCenterAccessEjectUntil;
-        private static Dictionary<Sim, long> sAutoCenterCustomerArrivalUntil;
-        private static Dictionary<ulong, long> sAutoCenterGhostPresenceLogUntil;
+        private static AlarmHandle sAutoCenterStaffProtectionAlarm = AlarmHandle.kInvalidHandle, sAutoCenterWorkAlarm = AlarmHandle.kInvalidHandle, sAutoCenterAccessAlarm = AlarmHandle.kInvalidHandle;
+        private static Dictionary<ulong, long> sAutoCenterAccessEjectUntil = new Dictionary<ulong, long>();
+        private static Dictionary<Sim, long> sAutoCenterCustomerArrivalUntil = new Dictionary<Sim, long>();
+        private static Dictionary<ulong, long> sAutoCenterGhostPresenceLogUntil = new Dictionary<ulong, long>();
         private static long sAutoCenterInboundAccessNextCheckAt;
         private static long sAutoCenterParkingSweepNextAt; private static readonly Dictionary<ObjectGuid, long> sAutoCenterForeignCarRetryAt = new Dictionary<ObjectGuid, long>();
-        private static Dictionary<ulong, long> sAutoCenterBuyerLeavingUntil, sAutoCenterBuyerDepartureAt, sAutoCenterBuyerRetryAfter;
-        private static Dictionary<int, long> sAutoCenterSaleDiagnosticAfter;
+        private static Dictionary<ulong, long> sAutoCenterBuyerLeavingUntil = new Dictionary<ulong, long>(), sAutoCenterBuyerDepartureAt = new Dictionary<ulong, long>(), sAutoCenterBuyerRetryAfter = new Dictionary<ulong, long>();
+        private static Dictionary<int, long> sAutoCenterSaleDiagnosticAfter = new Dictionary<int, long>();
         private static bool sAutoCenterSaleRebindOnWorldLoad;
-        private static Dictionary<string, InteractionDefinition> sAutoCenterEaDefinitionCache;
+        private static Dictionary<string, InteractionDefinition> sAutoCenterEaDefinitionCache = new Dictionary<string, InteractionDefinition>();
         private static long sAutoCenterFounderDeskPushAt;
         private static long sAutoCenterMasterFixerCarPushAt;
         private static int sAutoCenterMasterFixerCarNextJob;
@@ -166,12 +163,12 @@ namespace VelvaLia.DriveLife
         [PersistableStatic] private static long sAutoCenterPayrollPlayerWorkedTicks;
         [PersistableStatic] private static int sAutoCenterPayrollPlayerOwed;
         private static long sAutoCenterMasterDutyNextLogAt;
-        [PersistableStatic] private static List<AutoCenterServiceParkingMarker> sSavedAutoCenterServiceParkingMarkers;
-        [PersistableStatic] private static List<AutoCenterRepairBay> sSavedAutoCenterRepairBays;
+        [PersistableStatic] private static List<AutoCenterServiceParkingMarker> sSavedAutoCenterServiceParkingMarkers = new List<AutoCenterServiceParkingMarker>();
+        [PersistableStatic] private static List<AutoCenterRepairBay> sSavedAutoCenterRepairBays = new List<AutoCenterRepairBay>();
         private static long sAutoCenterRepairBaysNextCheckAt;
-        private static Dictionary<int, long> sAutoCenterRepairBayEmptySince;
-        private static Dictionary<int, long> sAutoCenterRepairBayRetryAt;
-        private static Dictionary<ulong, int> sAutoCenterStaffAutonomyLock;
+        private static Dictionary<int, long> sAutoCenterRepairBayEmptySince = new Dictionary<int, long>();
+        private static Dictionary<int, long> sAutoCenterRepairBayRetryAt = new Dictionary<int, long>();
+        private static Dictionary<ulong, int> sAutoCenterStaffAutonomyLock = new Dictionary<ulong, int>();
         private static bool sWeatherReflectionInitialized;
         private static Type sWeatherManagerType;
         private static Type sSeasonsManagerType;
@@ -184,23 +181,23 @@ namespace VelvaLia.DriveLife
         private static Household sHoverRefreshHousehold;
         private static CarOwnable sHoverRefreshCar;
         private static long sHoverRefreshTick;
-        private static Dictionary<MetadataKey, MemberInfo> sPerformanceMembers;
-        private static Dictionary<MetadataKey, MethodInfo[]> sPerformanceMethodLists;
-        private static Dictionary<MethodBase, ParameterInfo[]> sPerformanceParameters;
+        private static Dictionary<MetadataKey, MemberInfo> sPerformanceMembers = new Dictionary<MetadataKey, MemberInfo>();
+        private static Dictionary<MetadataKey, MethodInfo[]> sPerformanceMethodLists = new Dictionary<MetadataKey, MethodInfo[]>();
+        private static Dictionary<MethodBase, ParameterInfo[]> sPerformanceParameters = new Dictionary<MethodBase, ParameterInfo[]>();
         private static int sPerformanceSnapshotDepth;
         private static long sPerformanceSnapshotTick;
-        private static Dictionary<Type, Array> sPerformanceWorldObjects;
-        private static Dictionary<Lot, Dictionary<Type, Array>> sPerformanceLotObjects;
+        private static Dictionary<Type, Array> sPerformanceWorldObjects = new Dictionary<Type, Array>();
+        private static Dictionary<Lot, Dictionary<Type, Array>> sPerformanceLotObjects = new Dictionary<Lot, Dictionary<Type, Array>>();
         private static Dictionary<ulong, SimDescription> sPerformanceDescriptions;
-        private static Dictionary<ObjectGuid, VehicleState> sPerformanceStateIndex;
+        private static Dictionary<ObjectGuid, VehicleState> sPerformanceStateIndex = new Dictionary<ObjectGuid, VehicleState>();
         private static List<VehicleState> sPerformanceStateList;
-        private static int sPerformanceStateCount;
+        private static int sPerformanceStateCount = -1;
         private static long sPerformanceStateIndexTick;
-        private static Dictionary<ObjectGuid, PerformanceIdentityMemo> sPerformanceIdentity;
+        private static Dictionary<ObjectGuid, PerformanceIdentityMemo> sPerformanceIdentity = new Dictionary<ObjectGuid, PerformanceIdentityMemo>();
         private static CarOwnable[] sDirtyFineCarCandidates;
         private static Household sDirtyFineCandidatesHousehold;
         private static long sDirtyFineCandidatesAt, sDirtyFineCandidatesUntil;
-        private static Dictionary<ObjectGuid, DirtyCarTravelSample> sDirtyCarTravelSpare;
+        private static Dictionary<ObjectGuid, DirtyCarTravelSample> sDirtyCarTravelSpare = new Dictionary<ObjectGuid, DirtyCarTravelSample>();
         /// <summary>
         /// This batch state is owned by ConsumeVehicleByDistance; only one car can be batched at a
         /// time.
@@ -393,10 +390,10 @@ namespace VelvaLia.DriveLife
             // buffered or retried here.
             if (!success) sDiagnosticNativeFalseReturns++; return success;
         }
-        private static System.Text.StringBuilder sRoutineLogBuffer; private static AlarmHandle sRoutineLogFlushAlarm; private static bool sRoutineLogFlushing;
-        private static Dictionary<string, StringBuilder> sDiagnosticLogBuffers; private static List<string> sDiagnosticPendingPrefixes;
+        private static System.Text.StringBuilder sRoutineLogBuffer = new StringBuilder(4096); private static AlarmHandle sRoutineLogFlushAlarm = AlarmHandle.kInvalidHandle; private static bool sRoutineLogFlushing;
+        private static Dictionary<string, StringBuilder> sDiagnosticLogBuffers = new Dictionary<string, StringBuilder>(); private static List<string> sDiagnosticPendingPrefixes = new List<string>();
         private static long sDiagnosticNativeFalseReturns, sRelevantVehicleEvents, sIgnoredForeignVehicleEvents, sScopedObjectEvents;
-        private static Dictionary<string, PerformanceSliceCost> sPerformanceSliceCosts;
+        private static Dictionary<string, PerformanceSliceCost> sPerformanceSliceCosts = new Dictionary<string, PerformanceSliceCost>();
         private static Sim[] sAutoCenterInboundScan;
         private static Lot sAutoCenterInboundScanLot;
         private static int sAutoCenterInboundScanCursor;

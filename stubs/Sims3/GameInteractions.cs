@@ -1,0 +1,233 @@
+// Stand-in for The Sims 3 script API: plain code written from the mod's callers, not the game's.
+// The game's own interactions that the mod pushes or finds by name. Each Run is the plain data
+// version: the sim is moved straight to where it goes and uses what it uses.
+using System;
+using System.Collections.Generic;
+using Sims3.SimIFace;
+using Sims3.Gameplay.Abstracts;
+using Sims3.Gameplay.Actors;
+using Sims3.Gameplay.Core;
+using Sims3.Gameplay.Interactions;
+using Sims3.Gameplay.Interfaces;
+using Sims3.Gameplay.Objects.Electronics;
+
+namespace Sims3.Gameplay.Core
+{
+    /// <summary>The sim goes to its home lot (target), in its vehicle when it has one.</summary>
+    public partial class GoHome : InteractionInstance
+    {
+        public static readonly InteractionDefinition Singleton = new Definition();
+        public IOwnableVehicle Vehicle;
+
+        private sealed class Definition : InteractionDefinition<Sim, Lot, GoHome> { }
+
+        public override bool Run()
+        {
+            Sim actor = InstanceActor as Sim;
+            Lot home = Target as Lot;
+            if (actor == null || home == null) return false;
+            GameObject vehicle = Vehicle as GameObject;
+            if (vehicle != null) vehicle.SetPosition(home.Center);
+            actor.SetPosition(home.Center);
+            return true;
+        }
+    }
+
+    /// <summary>The sim goes to a community lot (target).</summary>
+    public partial class VisitCommunityLot : InteractionInstance
+    {
+        public static readonly InteractionDefinition Singleton = new Definition();
+        /// <summary>Set when the visit takes the sim to its work on that lot.</summary>
+        public bool mTakingSimToWork;
+
+        private sealed class Definition : InteractionDefinition<Sim, Lot, VisitCommunityLot> { }
+
+        public void SetTakingSimToWork() { mTakingSimToWork = true; }
+
+        public override bool Run()
+        {
+            Sim actor = InstanceActor as Sim;
+            Lot lot = Target as Lot;
+            if (actor == null || lot == null) return false;
+            actor.SetPosition(lot.Center);
+            return true;
+        }
+    }
+}
+
+namespace Sims3.Gameplay.Objects.Electronics
+{
+    public partial class Computer
+    {
+        /// <summary>The sim sits at the computer and browses the web.</summary>
+        public class BrowseWeb : Interaction<Sim, Computer>
+        {
+            public static readonly InteractionDefinition Singleton = new Definition();
+
+            private sealed class Definition : InteractionDefinition<Sim, Computer, BrowseWeb> { }
+
+            public override bool Run() { return Target != null && Target.UseComputerFor(this, "BrowseWeb"); }
+        }
+
+        /// <summary>The sim sits at the computer and uses it.</summary>
+        public class UseComputer : Interaction<Sim, Computer>
+        {
+            public static readonly InteractionDefinition Singleton = new Definition();
+
+            private sealed class Definition : InteractionDefinition<Sim, Computer, UseComputer> { }
+
+            public override bool Run() { return Target != null && Target.UseComputerFor(this, "UseComputer"); }
+        }
+
+        /// <summary>Moves the sim to the computer, takes it for the interaction, does the activity and leaves.</summary>
+        private bool UseComputerFor(Interaction<Sim, Computer> interaction, string activity)
+        {
+            Sim actor = interaction.Actor;
+            if (actor == null || HasBeenDestroyed) return false;
+            actor.SetPosition(Position);
+            interaction.StandardEntry();
+            interaction.BeginCommodityUpdates();
+            interaction.AnimateSim(activity);
+            interaction.EndCommodityUpdates(true);
+            interaction.StandardExit();
+            return true;
+        }
+    }
+}
+
+namespace Sims3.Store.Objects
+{
+    /// <summary>
+    /// The Store's broken car: engine and body work raise mPercentComplete to 1, and the finished
+    /// car is then swapped for a FixerCarFixed. The mod finds all of this by name.
+    /// </summary>
+    public partial class FixerCar : GameObject
+    {
+        /// <summary>Progress one pass of a work loop adds.</summary>
+        public const float kProgressPerLoop = 0.01f;
+        public float mPercentComplete;
+        public bool mIsCarAnimationPlaying;
+
+        public FixerCar()
+        {
+            AddInteraction(WorkOnEngine.Singleton);
+            AddInteraction(WorkOnBody.Singleton);
+            AddInteraction(RevEngine.Singleton);
+        }
+
+        public bool IsComplete { get { return mPercentComplete >= 1f; } }
+
+        public ICollection<Stage> CreateStages(InteractionInstance interaction) { return new List<Stage> { new Stage() }; }
+
+        public void ReplaceBadCarWithFixedCarIfComplete(InteractionInstance interaction)
+        {
+            if (!IsComplete || HasBeenDestroyed) return;
+            FixerCarFixed fixedCar = new FixerCarFixed();
+            fixedCar.Level = Level;
+            fixedCar.SetPosition(Position);
+            fixedCar.SetForward(ForwardVector);
+            Destroy();
+        }
+
+        /// <summary>Engine or body work: the sim works on the car until it is complete or the work is cancelled.</summary>
+        public abstract class WorkOnCar : Interaction<Sim, FixerCar>
+        {
+            protected abstract string JobName { get; }
+
+            public void WorkOnCarLoop(StateMachineClient smc, InteractionInstance.LoopData loopData)
+            {
+                Target.mPercentComplete = Math.Min(1f, Target.mPercentComplete + kProgressPerLoop);
+                if (Target.IsComplete) Actor.AddExitReason(ExitReason.CustomObjectInteractionCompleted);
+            }
+
+            public override bool Run()
+            {
+                if (Actor == null || Target == null || Target.HasBeenDestroyed) return false;
+                Actor.SetPosition(Target.Position);
+                StandardEntry();
+                BeginCommodityUpdates();
+                SetStages(Target.CreateStages(this));
+                StartStages();
+                EnterStateMachine("fixercar_store", "EnterSim", "x");
+                AnimateSim(JobName);
+                bool succeeded = DoLoop(ExitReason.Canceled | ExitReason.CustomObjectInteractionCompleted, WorkOnCarLoop, mCurrentStateMachine);
+                AnimateSim("ExitSim");
+                EndCommodityUpdates(succeeded);
+                StandardExit();
+                Target.ReplaceBadCarWithFixedCarIfComplete(this);
+                return succeeded;
+            }
+        }
+
+        public class WorkOnEngine : WorkOnCar
+        {
+            public static readonly InteractionDefinition Singleton = new Definition();
+            protected override string JobName { get { return "WorkOnEngine"; } }
+
+            private sealed class Definition : InteractionDefinition<Sim, FixerCar, WorkOnEngine>
+            {
+                public override bool Test(Sim actor, FixerCar target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback) { return !target.IsComplete; }
+            }
+        }
+
+        public class WorkOnBody : WorkOnCar
+        {
+            public static readonly InteractionDefinition Singleton = new Definition();
+            protected override string JobName { get { return "WorkOnBody"; } }
+
+            private sealed class Definition : InteractionDefinition<Sim, FixerCar, WorkOnBody>
+            {
+                public override bool Test(Sim actor, FixerCar target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback) { return !target.IsComplete; }
+            }
+        }
+
+        /// <summary>The sim revs the engine of the unfinished car.</summary>
+        public class RevEngine : Interaction<Sim, FixerCar>
+        {
+            public static readonly InteractionDefinition Singleton = new Definition();
+
+            private sealed class Definition : InteractionDefinition<Sim, FixerCar, RevEngine>
+            {
+                public override bool Test(Sim actor, FixerCar target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback) { return !target.IsComplete; }
+            }
+
+            public override bool Run()
+            {
+                if (Actor == null || Target == null || Target.HasBeenDestroyed) return false;
+                StandardEntry();
+                AnimateSim("RevEngine");
+                StandardExit();
+                return true;
+            }
+        }
+    }
+
+    /// <summary>The repaired car; it can be waxed.</summary>
+    public partial class FixerCarFixed : GameObject
+    {
+        public bool mWaxed;
+
+        public FixerCarFixed() { AddInteraction(WaxCar.Singleton); }
+
+        public class WaxCar : Interaction<Sim, FixerCarFixed>
+        {
+            public static readonly InteractionDefinition Singleton = new Definition();
+
+            private sealed class Definition : InteractionDefinition<Sim, FixerCarFixed, WaxCar>
+            {
+                public override bool Test(Sim actor, FixerCarFixed target, bool isAutonomous, ref GreyedOutTooltipCallback greyedOutTooltipCallback) { return !target.mWaxed; }
+            }
+
+            public override bool Run()
+            {
+                if (Actor == null || Target == null || Target.HasBeenDestroyed) return false;
+                Actor.SetPosition(Target.Position);
+                StandardEntry();
+                AnimateSim("WaxCar");
+                Target.mWaxed = true;
+                StandardExit();
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in for The Sims 3 script API: plain code written from the mod's callers, not the game's.
+using System;
+
+namespace Sims3.Gameplay.ThoughtBalloons
+{
+    public enum ThoughtBalloonTypes { kThoughtBalloon, kSpeechBalloon }
+    public enum ThoughtBalloonDuration { Short, Medium, Long }
+    public enum ThoughtBalloonAxis { kNeutral, kLike, kDislike }
+    public partial class ThoughtBalloonManager
+    {
+        public partial class BalloonData
+        {
+            public string Icon;
+            public ThoughtBalloonTypes BalloonType;
+            public ThoughtBalloonDuration Duration;
+            public ThoughtBalloonAxis LowAxis, HighAxis;
+            public BalloonData(string icon) { Icon = icon; }
+        }
+        public BalloonData LastShown;
+        public void ShowBalloon(BalloonData data) { LastShown = data; }
+    }
+}
