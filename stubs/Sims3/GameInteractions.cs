@@ -26,10 +26,27 @@ namespace Sims3.Gameplay.Core
             Sim actor = InstanceActor as Sim;
             Lot home = Target as Lot;
             if (actor == null || home == null) return false;
-            GameObject vehicle = Vehicle as GameObject;
-            if (vehicle != null) vehicle.SetPosition(home.Center);
-            actor.SetPosition(home.Center);
-            return true;
+            return Travel(actor, home, Vehicle as Sims3.Gameplay.Objects.Vehicles.Vehicle);
+        }
+
+        /// <summary>
+        /// A trip to the lot: driven in the given car, or the one the sim has reserved or last used when it stands
+        /// near, else walked. At the end the driver gets out and the car stays where it stopped.
+        /// </summary>
+        internal static bool Travel(Sim actor, Lot lot, Sims3.Gameplay.Objects.Vehicles.Vehicle vehicle)
+        {
+            if (vehicle == null) vehicle = actor.GetReservedVehicle() ?? actor.GetPreferredVehicle();
+            if (vehicle != null && (vehicle.HasBeenDestroyed || vehicle.InInventory || Sims3.SimIFace.Vector3.Distance(vehicle.Position, actor.Position) > 30f)) vehicle = null;
+            actor.SetReservedVehicle(vehicle);
+            Sims3.SimIFace.Route route = actor.CreateRoute();
+            Sims3.SimIFace.RouteDestinations.LotDestination destination = new Sims3.SimIFace.RouteDestinations.LotDestination();
+            destination.mLotId = lot.LotId;
+            route.AddDestination(destination);
+            bool arrived = actor.DoRoute(route);
+            Sims3.Gameplay.Objects.Vehicles.Car car = actor.Parent as Sims3.Gameplay.Objects.Vehicles.Car;
+            if (car != null && ReferenceEquals(car.Driver, actor)) car.GetOut(actor, false);
+            actor.SetReservedVehicle(null);
+            return arrived;
         }
     }
 
@@ -49,8 +66,7 @@ namespace Sims3.Gameplay.Core
             Sim actor = InstanceActor as Sim;
             Lot lot = Target as Lot;
             if (actor == null || lot == null) return false;
-            actor.SetPosition(lot.Center);
-            return true;
+            return GoHome.Travel(actor, lot, null);
         }
     }
 }

@@ -11,7 +11,7 @@ using Sims3.Gameplay.Interactions;
 namespace Sims3.Gameplay.Interactions
 {
     public delegate string GreyedOutTooltipCallback();
-    public enum InteractionVisualTypes { Normal, RadialUse, Trait, Opportunity, Programmed, AutonomyCritical, Icon, MenuItem, NeitherSubmenuNorString, Special }
+    public enum InteractionVisualTypes { RadialUse, Trait, Programmed, AutonomyCritical, Icon, MenuItem, NeitherSubmenuNorString, Special }
     public interface IHasTraitIcon { ResourceKey GetTraitIcon(Sim actor, GameObject target); }
     public interface IHasMenuPathIcon { ResourceKey GetPathIcon(Sim actor, GameObject target); }
     public interface IOverridesVisualType { InteractionVisualTypes GetVisualType { get; } }
@@ -268,6 +268,7 @@ namespace Sims3.Gameplay.Interactions
             {
                 if (func != null) func(smc, loopData);
                 UpdateLoop();
+                Simulator.Sleep((uint)kLoopStepSeconds);
                 loopData.mLifeTime += kLoopStepSeconds;
             }
             ExitReason stoppedBy = actor.ExitReasons & exitReasons;
@@ -387,6 +388,7 @@ namespace Sims3.Gameplay.Interactions
 
         private void OnQueueChanged()
         {
+            ScriptRuntime.Wake(mSim);
             if (QueueChanged != null) QueueChanged();
         }
     }

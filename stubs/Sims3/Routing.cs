@@ -434,6 +434,8 @@ namespace Sims3.Gameplay.Actors
 
     public partial class Sim
     {
+        /// <summary>How far a walking sim gets in one game second.</summary>
+        public const float kWalkSpeed = 2f;
         private Vehicle mReservedVehicle;
         private Vehicle mPreferredVehicle;
         internal string mLastSoloAnimation;
@@ -532,6 +534,8 @@ namespace Sims3.Gameplay.Actors
                     Vector3 to = route.GetPoint(segment + 1);
                     mover.SetForward(Route.FlatDirection(to - from, mover.ForwardVector));
                     mover.SetPosition(to);
+                    float speed = car != null ? Math.Max(1f, car.CarSpeed) : kWalkSpeed;
+                    Simulator.Sleep((uint)Math.Ceiling(Vector3.Distance(from, to) / speed));
                 }
             }
             finally

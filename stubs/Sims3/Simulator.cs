@@ -14,8 +14,6 @@ namespace Sims3.SimIFace
     {
         public sealed class ObjectInitParameters { }
 
-        /// <summary>The host's clock: it runs queued tasks and hands time on while a task sleeps.</summary>
-        public static Action<uint> SleepHandler;
         public static readonly Queue<ITask> sPendingTasks = new Queue<ITask>();
         /// <summary>The folder that export files are written into; the host names it.</summary>
         public static string ExportFolder = ".";
@@ -30,10 +28,7 @@ namespace Sims3.SimIFace
             return new ObjectGuid(sNextTaskId++);
         }
 
-        public static void Sleep(uint ticks)
-        {
-            if (SleepHandler != null) SleepHandler(ticks);
-        }
+        public static void Sleep(uint ticks) { ScriptRuntime.Sleep(ticks); }
 
         /// <summary>Opens a new file named from the prefix and a counter; handle stays 0 on failure.</summary>
         public static bool CreateExportFile(ref uint handle, string name)

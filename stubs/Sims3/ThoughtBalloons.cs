@@ -16,7 +16,14 @@ namespace Sims3.Gameplay.ThoughtBalloons
             public ThoughtBalloonAxis LowAxis, HighAxis;
             public BalloonData(string icon) { Icon = icon; }
         }
+        public readonly Sims3.Gameplay.Actors.Sim Owner;
         public BalloonData LastShown;
-        public void ShowBalloon(BalloonData data) { LastShown = data; }
+        public ThoughtBalloonManager(Sims3.Gameplay.Actors.Sim owner) { Owner = owner; }
+        /// <summary>The balloon shows over the sim: a plain line on the output.</summary>
+        public void ShowBalloon(BalloonData data)
+        {
+            LastShown = data;
+            Console.WriteLine("BALLOON: " + (Owner == null ? "" : Owner.FullName) + ": " + data.Icon);
+        }
     }
 }

@@ -217,9 +217,28 @@ namespace Sims3.Gameplay.Actors
         public Inventory Inventory;
         public Motives Motives = new Motives();
         public SkillManager SkillManager = new SkillManager();
-        public ThoughtBalloonManager ThoughtBalloonManager = new ThoughtBalloonManager();
+        public ThoughtBalloonManager ThoughtBalloonManager;
 
-        public Sim() { Inventory = new Inventory(this); }
+        public Sim()
+        {
+            Inventory = new Inventory(this);
+            ThoughtBalloonManager = new ThoughtBalloonManager(this);
+            ScriptRuntime.StartTask("Sim " + ObjectId, this, RunInteractions);
+        }
+
+        /// <summary>The sim's script task: runs the interactions of its queue in order, and idles while it is empty.</summary>
+        private void RunInteractions()
+        {
+            while (!HasBeenDestroyed)
+            {
+                Sims3.Gameplay.Interactions.InteractionInstance next = null;
+                foreach (Sims3.Gameplay.Interactions.InteractionInstance queued in InteractionQueue.InteractionList)
+                    if (!ReferenceEquals(queued, InteractionQueue.RunningInteraction)) { next = queued; break; }
+                if (next == null) { Simulator.Sleep(uint.MaxValue / 2); continue; }
+                try { InteractionQueue.RunInteraction(next); }
+                catch (Exception e) { ScriptRuntime.ReportError(next.GetType().Name, e); }
+            }
+        }
 
         public string FullName { get { return SimDescription == null ? "" : SimDescription.FullName; } }
         public Household Household { get { return SimDescription == null ? null : SimDescription.Household; } }
@@ -352,6 +371,8 @@ namespace Sims3.Gameplay.Core
         public Vector3 Corner;
         public float Width = 30f, Depth = 30f;
         public Household Household;
+        /// <summary>The lot's description, as the player writes it in the game.</summary>
+        public string Description = "";
 
         public Lot() { LotId = sNextLotId++; sLots.Add(this); sAllObjects.Remove(this); }
 
@@ -500,7 +521,8 @@ namespace Sims3.Gameplay.Utilities
 
     public static partial class SimClock
     {
-        public const long kTicksPerMinute = 1000;
+        /// <summary>One tick is one game second.</summary>
+        public const long kTicksPerMinute = 60;
         public static long CurrentTicks;
 
         public static long ConvertToTicks(float amount, TimeUnit unit)
