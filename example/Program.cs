@@ -151,6 +151,16 @@ namespace DriveLifeHost
                 }
                 case "buy": EventTracker.SendEvent(EventTypeId.kBoughtObject, Get<Sim>(t[1]), Get<GameObject>(t[2])); break;
                 case "taxi": EventTracker.SendEvent(kUsedTaxi, Get<Sim>(t[1]), Get<Taxi>(t[2])); break;
+                case "visit":
+                {
+                    // The player sends the sim to a lot from the lot's menu: home is Go Home, any other lot a visit.
+                    Sim sim = Get<Sim>(t[1]);
+                    Lot lot = Get<Lot>(t[2]);
+                    InteractionDefinition definition = ReferenceEquals(lot, sim.LotHome) ? GoHome.Singleton : VisitCommunityLot.Singleton;
+                    sim.InteractionQueue.Add(definition.CreateInstance(lot, sim, new InteractionPriority(InteractionPriorityLevel.UserDirected), false, true));
+                    break;
+                }
+                case "funds": Get<Household>(t[1]).ModifyFamilyFunds((int)Number(t, 2, 0f)); break;
                 default: throw new HostException("unknown command " + verb);
             }
         }
@@ -189,6 +199,8 @@ namespace DriveLifeHost
             }
             obj.CatalogName = t[2];
             Place(obj, Get<Lot>(t[3]), t, 4);
+            // Facing DEGREES from +z toward +x (0 faces +z).
+            if (t.Count > 6) { double a = Number(t, 6, 0f) * Math.PI / 180.0; obj.SetForward(new Vector3((float)Math.Round(Math.Sin(a), 6) + 0f, 0f, (float)Math.Round(Math.Cos(a), 6) + 0f)); }
             if (!(obj is DriveLifeFuelCanister) && !(obj is Sims3.Store.Objects.FixerCar)) obj.OnStartup();
             mNamed[t[2]] = obj;
         }

@@ -45,6 +45,14 @@ namespace Sims3.Gameplay.Core
             bool arrived = actor.DoRoute(route);
             Sims3.Gameplay.Objects.Vehicles.Car car = actor.Parent as Sims3.Gameplay.Objects.Vehicles.Car;
             if (car != null && ReferenceEquals(car.Driver, actor)) car.GetOut(actor, false);
+            // A drive ends on the road at the lot's curb; the sim walks the rest of the way onto the lot.
+            if (arrived && !lot.Contains(actor.Position))
+            {
+                Sims3.SimIFace.Route walk = actor.CreateRoute();
+                walk.mAllowVehicle = false;
+                walk.AddDestination(destination);
+                arrived = actor.DoRoute(walk);
+            }
             actor.SetReservedVehicle(null);
             return arrived;
         }

@@ -71,6 +71,8 @@ namespace Sims3.SimIFace
         /// <summary>A sim with a reserved car drives it when the path is at least this long.</summary>
         public const float kMinDriveDistance = 20f;
         public const float kSlotDistance = 1f;
+        /// <summary>How far outside a lot's edge a driven route to the lot stops, on the road.</summary>
+        public const float kCurbDistance = 3f;
 
         private static readonly Dictionary<ObjectGuid, float> sCarSpeeds = new Dictionary<ObjectGuid, float>();
         private static readonly Dictionary<ObjectGuid, float> sCarAccelerations = new Dictionary<ObjectGuid, float>();
@@ -105,16 +107,20 @@ namespace Sims3.SimIFace
 
         public RoutePlanResult Plan() { return ReplanFromPoint(mOwner == null ? Vector3.Zero : mOwner.Position); }
 
-        /// <summary>Plans a straight path from the start to the nearest point of the destinations.</summary>
+        /// <summary>
+        /// Plans a straight path from the start to the nearest point of the destinations. A driven route to a lot
+        /// ends on the road at the lot's curb; its plan result still names the point on the lot.
+        /// </summary>
         public RoutePlanResult ReplanFromPoint(Vector3 start)
         {
             bool found = false;
             Vector3 best = start;
+            RouteDestination bestDestination = null;
             foreach (RouteDestination destination in mDestinations)
             {
                 Vector3 point;
                 if (destination == null || !destination.TryGetPoint(start, out point)) continue;
-                if (!found || Vector3.DistanceSqr(start, point) < Vector3.DistanceSqr(start, best)) best = point;
+                if (!found || Vector3.DistanceSqr(start, point) < Vector3.DistanceSqr(start, best)) { best = point; bestDestination = destination; }
                 found = true;
             }
             if (!found)
@@ -123,6 +129,12 @@ namespace Sims3.SimIFace
                 mPlanResult = new RoutePlanResult();
                 return mPlanResult;
             }
+            Vector3 curb;
+            LotDestination lotDestination = bestDestination as LotDestination;
+            Sim driver = mOwner as Sim;
+            if (lotDestination != null && lotDestination.TryGetCurb(start, out curb) && mAllowVehicle && driver != null
+                && driver.GetReservedVehicle() is Car && Vector3.Distance(start, curb) >= kMinDriveDistance)
+                return PlanStraight(start, curb, best);
             return PlanStraight(start, best);
         }
 
@@ -173,7 +185,9 @@ namespace Sims3.SimIFace
             return length > 0f ? flat * (1f / length) : fallback;
         }
 
-        private RoutePlanResult PlanStraight(Vector3 start, Vector3 end)
+        private RoutePlanResult PlanStraight(Vector3 start, Vector3 end) { return PlanStraight(start, end, end); }
+
+        private RoutePlanResult PlanStraight(Vector3 start, Vector3 end, Vector3 destination)
         {
             mPoints.Clear();
             mPoints.Add(start);
@@ -183,7 +197,7 @@ namespace Sims3.SimIFace
             mPathType = mAllowVehicle && sim != null && sim.GetReservedVehicle() is Car && GetRouteLength() >= kMinDriveDistance
                 ? PathType.Vehicle : PathType.Walk;
             mPlanResult = new RoutePlanResult();
-            mPlanResult.mDestination = end;
+            mPlanResult.mDestination = destination;
             mPlanResult.mSucceeded = true;
             return mPlanResult;
         }
@@ -299,6 +313,8 @@ namespace Sims3.SimIFace
         }
 
         public static void SetCarSpeed(ObjectGuid car, float speed) { sCarSpeeds[car] = speed; }
+        /// <summary>The speed the car drives its routes at: the one last set for it, else its own CarSpeed.</summary>
+        internal static float GetCarSpeed(Car car) { float speed; return sCarSpeeds.TryGetValue(car.ObjectId, out speed) ? speed : car.CarSpeed; }
         public static void SetCarAcceleration(ObjectGuid car, float acceleration) { sCarAccelerations[car] = acceleration; }
     }
 
@@ -375,6 +391,17 @@ namespace Sims3.SimIFace.RouteDestinations
             Lot lot = LotManager.GetLot(mLotId);
             point = lot == null ? start : (lot.Contains(start) ? start : lot.Center);
             return lot != null;
+        }
+
+        /// <summary>The road point kCurbDistance outside the lot's edge nearest the start, when the start is off the lot.</summary>
+        internal bool TryGetCurb(Vector3 start, out Vector3 curb)
+        {
+            Lot lot = LotManager.GetLot(mLotId);
+            curb = start;
+            if (lot == null || lot.Contains(start)) return false;
+            Vector3 edge = lot.GetClosestPointOnLotBoundary(start);
+            curb = edge + Sims3.SimIFace.Route.FlatDirection(start - edge, new Vector3(0f, 0f, -1f)) * Sims3.SimIFace.Route.kCurbDistance;
+            return true;
         }
     }
 
@@ -524,6 +551,8 @@ namespace Sims3.Gameplay.Actors
             route.mFollowing = true;
             route.mStopRequested = false;
             bool completed = true;
+            // Game seconds owed for the distance moved; the task sleeps whole seconds as they add up.
+            float owedSeconds = 0f;
             try
             {
                 for (uint segment = route.GetCurrentSegment(); segment < route.SegmentCount; segment++)
@@ -534,12 +563,20 @@ namespace Sims3.Gameplay.Actors
                     Vector3 to = route.GetPoint(segment + 1);
                     mover.SetForward(Route.FlatDirection(to - from, mover.ForwardVector));
                     mover.SetPosition(to);
-                    float speed = car != null ? Math.Max(1f, car.CarSpeed) : kWalkSpeed;
-                    Simulator.Sleep((uint)Math.Ceiling(Vector3.Distance(from, to) / speed));
+                    float speed = car != null ? Math.Max(0.01f, Route.GetCarSpeed(car)) : kWalkSpeed;
+                    owedSeconds += Vector3.Distance(from, to) / speed;
+                    if (owedSeconds >= 1f)
+                    {
+                        uint seconds = (uint)owedSeconds;
+                        owedSeconds -= seconds;
+                        Simulator.Sleep(seconds);
+                    }
                 }
             }
             finally
             {
+                // At the end of a drive, stopped or not, the driver gets out beside the car.
+                if (car != null && ReferenceEquals(car.Driver, this)) car.GetOut(this, false);
                 route.mFollowing = false;
                 if (RoutingComponent != null && RoutingComponent.GetCurrentRouteAction() == action) RoutingComponent.SetCurrentRouteAction(null);
                 if (car != null && car.RoutingComponent != null && car.RoutingComponent.GetCurrentRouteAction() == action) car.RoutingComponent.SetCurrentRouteAction(null);

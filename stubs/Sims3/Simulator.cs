@@ -49,7 +49,9 @@ namespace Sims3.SimIFace
         {
             string path;
             if (text == null || !sOpenFiles.TryGetValue(handle, out path)) return false;
-            File.AppendAllText(path, new string(text), Encoding.ASCII);
+            string written = new string(text);
+            int end = written.IndexOf('\0');
+            File.AppendAllText(path, end < 0 ? written : written.Substring(0, end), Encoding.ASCII);
             return true;
         }
 

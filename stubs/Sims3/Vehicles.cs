@@ -29,7 +29,8 @@ namespace Sims3.Gameplay.Objects.Vehicles
     {
         public const float kExitDistance = 1.5f;
 
-        public float CarSpeed = 10f;
+        /// <summary>Units a game second; a ride is slowed to a share of it.</summary>
+        public float CarSpeed = 2f;
         public float CarAcceleration = 5f;
 
         /// <summary>The driver leaves the seat and stands beside the car.</summary>
@@ -50,7 +51,7 @@ namespace Sims3.Gameplay.Objects.Vehicles
         }
     }
 
-    public partial class CarOwnable : Car, IUsesParkingSpace
+    public partial class CarOwnable : Car, IUsesParkingSpace, Sims3.Gameplay.Interfaces.IOwnableVehicle
     {
         /// <summary>The lot the car belongs to.</summary>
         public Lot LotHome;
