@@ -30,6 +30,8 @@ namespace DriveLifeHost
         /// <summary>The game raises this event when a sim rides a taxi; the taxi is its target.</summary>
         public const EventTypeId kUsedTaxi = (EventTypeId)629;
         private const ulong kPetrolInstance = 437813624771992977uL, kWashInstance = 2579302559760612693uL;
+        /// <summary>The project car's catalogue entry (the FNV-64 hash of its catalogue name).</summary>
+        private const ulong kProjectCarInstance = 6356443623242492533uL;
 
         private readonly Dictionary<string, object> mNamed = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private readonly TextWriter mOut;
@@ -42,7 +44,14 @@ namespace DriveLifeHost
             ScriptRuntime.OnScriptError = delegate (string task, Exception e) { mOut.WriteLine("SCRIPT ERROR: " + task + ": " + e.GetType().Name + ": " + e.Message); };
             // The game knows the mod's fuel can by its catalogue entry, once the mod's package is installed.
             GlobalFunctions.sClassesByInstance[DriveLifeController.FuelCanisterObjdInstance] = typeof(DriveLifeFuelCanister);
+            // The Store's project car, by its catalogue name and by its catalogue entry.
             GlobalFunctions.sClassesByName["CarFixerClassic"] = typeof(Sims3.Store.Objects.FixerCar);
+            GlobalFunctions.sClassesByInstance[kProjectCarInstance] = typeof(Sims3.Store.Objects.FixerCar);
+            // The game's service uniforms: the repairman's, one for each gender (a whole service sim's outfit).
+            Sims3.Gameplay.Services.ServiceNPCSpecifications.AddUniform("Repairman", CASAgeGenderFlags.Male,
+                Outfit("Repairman male", "repairman hair", "repairman shirt", "repairman trousers", "work boots"), "RepairmanMale");
+            Sims3.Gameplay.Services.ServiceNPCSpecifications.AddUniform("Repairman", CASAgeGenderFlags.Female,
+                Outfit("Repairman female", "repairwoman hair", "repairwoman shirt", "repairwoman trousers", "work boots"), "RepairmanFemale");
             LoadMod();
         }
 
@@ -128,6 +137,12 @@ namespace DriveLifeHost
                     car.CatalogName = t[1];
                     car.LotHome = household.LotHome;
                     Place(car, Get<Lot>(t[3]), t, 4);
+                    // A plain factory design: one body material with its paint colour.
+                    Complate body = new Complate();
+                    body["Color A"] = "0.50,0.50,0.52,1.000";
+                    body["Stencil A Enabled"] = "false";
+                    ObjectDesigner.SetPresetInfo(car.ObjectId, SimBuilder.GetPresetStringFromPresetEntry(
+                        new KeyValuePair<string, Dictionary<string, Complate>>("carBody", new Dictionary<string, Complate> { { "carBody", body } })));
                     foreach (Sim sim in household.Sims) if (sim.GetPreferredVehicle() == null) { sim.SetReservedVehicle(car); sim.SetReservedVehicle(null); break; }
                     mNamed[t[1]] = car;
                     break;
@@ -142,6 +157,7 @@ namespace DriveLifeHost
                 case "wait": Wait(Number(t, 1, 0f)); break;
                 case "answer": HostAnswers.Pending.Enqueue(t.Count > 1 ? t[1] : ""); break;
                 case "show": Show(t[1]); break;
+                case "look": Look(Get<Lot>(t[1])); break;
                 case "place":
                 {
                     GameObject obj = Get<GameObject>(t[1]);
@@ -161,6 +177,52 @@ namespace DriveLifeHost
                     break;
                 }
                 case "funds": Get<Household>(t[1]).ModifyFamilyFunds((int)Number(t, 2, 0f)); break;
+                case "cancel":
+                {
+                    // The player cancels what the sim is doing now (the X on its running interaction).
+                    Sim sim = Get<Sim>(t[1]);
+                    InteractionInstance running = sim.InteractionQueue.RunningInteraction;
+                    if (running == null) throw new HostException(sim.FullName + " is doing nothing");
+                    mOut.WriteLine("CANCEL: " + sim.FullName + " -> " + running.InteractionObjectPair.GetInteractionName(sim) + (sim.InteractionQueue.CancelInteraction(running, true) ? "" : " (not cancellable)"));
+                    break;
+                }
+                case "age":
+                {
+                    // The sim ages (a birthday, whether the game's aging or a cake): its age changes and the game says so.
+                    Sim sim = Get<Sim>(t[1]);
+                    sim.SimDescription.Age = (CASAgeGenderFlags)Enum.Parse(typeof(CASAgeGenderFlags), t[2], true);
+                    EventTracker.SendEvent(EventTypeId.kSimAgeTransition, sim, sim);
+                    break;
+                }
+                case "die":
+                {
+                    Sim sim = Get<Sim>(t[1]);
+                    sim.SimDescription.IsDead = true;
+                    EventTracker.SendEvent(EventTypeId.kSimDied, sim, sim);
+                    break;
+                }
+                case "reset":
+                {
+                    // The game resets the sim: what it did is dropped and a new Sim is made for its description in its place.
+                    Sim old = Get<Sim>(t[1]);
+                    old.InteractionQueue.CancelAllInteractions();
+                    Sim sim = new Sim();
+                    sim.SimDescription = old.SimDescription;
+                    sim.SimDescription.CreatedSim = sim;
+                    sim.SetPosition(old.Position);
+                    old.Destroy();
+                    mNamed[t[1]] = sim;
+                    EventTracker.SendEvent(EventTypeId.kSimInstantiated, sim, sim);
+                    break;
+                }
+                case "autonomy":
+                {
+                    Sim sim = Get<Sim>(t[1]);
+                    InteractionInstance chosen = sim.ActAutonomously();
+                    mOut.WriteLine("AUTONOMY: " + sim.FullName + " -> " + (chosen == null ? "nothing" : chosen.GetType().Name + " " + Title((GameObject)chosen.Target)));
+                    break;
+                }
+                case "inspect": Inspect(Get<Sim>(t[1])); break;
                 default: throw new HostException("unknown command " + verb);
             }
         }
@@ -174,6 +236,8 @@ namespace DriveLifeHost
             description.LastName = names.Length > 1 ? names[1] : "";
             if (t.Count > 4) description.Gender = t[4].ToLowerInvariant() == "male" ? CASAgeGenderFlags.Male : CASAgeGenderFlags.Female;
             if (t.Count > 5) description.Age = (CASAgeGenderFlags)Enum.Parse(typeof(CASAgeGenderFlags), t[5], true);
+            // The everyday outfit the sim was made with in CAS.
+            description.AddOutfit(new SimOutfit(Outfit(t[1] + " everyday", names[0] + " hair", names[0] + " top", names[0] + " trousers", names[0] + " shoes")), OutfitCategories.Everyday);
             household.Add(description);
             Sim sim = new Sim();
             sim.SimDescription = description;
@@ -191,7 +255,7 @@ namespace DriveLifeHost
                 case "computer": obj = new Computer(); break;
                 case "parking": case "parkingspace": obj = new ParkingSpace(); break;
                 case "pump": case "fuelpump": obj = new GameObject(); obj.mResourceKey = new ResourceKey(kPetrolInstance, 0x319e4f1dU, 0u); break;
-                case "wash": case "carwash": obj = new GameObject(); obj.mResourceKey = new ResourceKey(kWashInstance, 0x319e4f1dU, 0u); break;
+                case "wash": case "carwash": obj = new Sims3.Gameplay.Objects.Decorations.Fountain(); obj.mResourceKey = new ResourceKey(kWashInstance, 0x319e4f1dU, 0u); break;
                 case "taxi": obj = new Taxi(); break;
                 case "projectcar": obj = (GameObject)GlobalFunctions.CreateObjectOutOfWorld("CarFixerClassic"); break;
                 case "fuelcan": obj = (GameObject)GlobalFunctions.CreateObjectOutOfWorld(new ResourceKey(DriveLifeController.FuelCanisterObjdInstance, 0x319e4f1dU, 0u), null, null); break;
@@ -310,6 +374,70 @@ namespace DriveLifeHost
             return obj.GetType().Name;
         }
 
+        /// <summary>What the player sees on the lot: its sims, then its objects (a project car with its progress).</summary>
+        private void Look(Lot lot)
+        {
+            List<string> sims = new List<string>(), objects = new List<string>();
+            foreach (GameObject obj in GameObject.sAllObjects)
+            {
+                if (obj.HasBeenDestroyed || obj.LotCurrent != lot) continue;
+                Sim sim = obj as Sim;
+                if (sim != null) { sims.Add(sim.FullName); continue; }
+                string title = mNamed.ContainsValue(obj) ? Title(obj) : obj.CatalogName;
+                Sims3.Store.Objects.FixerCar project = obj as Sims3.Store.Objects.FixerCar;
+                if (project != null) title += " (" + (int)(project.mPercentComplete * 100f) + "% repaired)";
+                Sims3.Store.Objects.FixerCarFixed restored = obj as Sims3.Store.Objects.FixerCarFixed;
+                if (restored != null) title += restored.mWaxed ? " (restored, waxed)" : " (restored)";
+                objects.Add(title);
+            }
+            mOut.WriteLine("LOOK " + lot.Name + ": sims " + string.Join(", ", sims) + "; objects " + string.Join(", ", objects));
+        }
+
+        /// <summary>The name of each clothing part the host made, by its key.</summary>
+        private readonly Dictionary<ResourceKey, string> mPartNames = new Dictionary<ResourceKey, string>();
+
+        /// <summary>An outfit of the named parts (hair, top, trousers, shoes), stored as the game stores a made outfit.</summary>
+        private ResourceKey Outfit(string name, string hair, string top, string trousers, string shoes)
+        {
+            SimBuilder builder = new SimBuilder();
+            builder.AddPart(Part(hair, BodyTypes.Hair));
+            builder.AddPart(Part(top, BodyTypes.UpperBody));
+            builder.AddPart(Part(trousers, BodyTypes.LowerBody));
+            builder.AddPart(Part(shoes, BodyTypes.Shoes));
+            return builder.CacheOutfit(name);
+        }
+
+        private CASPart Part(string name, BodyTypes bodyType)
+        {
+            ResourceKey key = new ResourceKey(ResourceUtils.HashString32(name), 0x034aeecbU, 0u);
+            mPartNames[key] = name;
+            return new CASPart(key, bodyType);
+        }
+
+        /// <summary>The sim as the player sees it: where it is, what it does and has queued, what it wears, its age and needs.</summary>
+        private void Inspect(Sim sim)
+        {
+            InteractionInstance running = sim.InteractionQueue.RunningInteraction;
+            List<string> queued = new List<string>();
+            foreach (InteractionInstance interaction in sim.InteractionQueue.InteractionList)
+                if (interaction != running) queued.Add(interaction.GetType().Name + " " + Title((GameObject)interaction.Target));
+            SimOutfit worn = sim.SimDescription.GetOutfit(sim.CurrentOutfitCategory, sim.CurrentOutfitIndex);
+            List<string> parts = new List<string>();
+            if (worn != null && worn.Parts != null)
+                foreach (CASPart part in worn.Parts) { string partName; parts.Add(mPartNames.TryGetValue(part.Key, out partName) ? partName : part.Key.ToString()); }
+            List<string> needs = new List<string>();
+            foreach (Sims3.Gameplay.CommodityKind need in new Sims3.Gameplay.CommodityKind[] { Sims3.Gameplay.CommodityKind.Hunger, Sims3.Gameplay.CommodityKind.Fun,
+                Sims3.Gameplay.CommodityKind.Energy, Sims3.Gameplay.CommodityKind.Hygiene, Sims3.Gameplay.CommodityKind.Social, Sims3.Gameplay.CommodityKind.Bladder })
+                needs.Add(((int)Math.Round(sim.Motives.GetValue(need))).ToString(CultureInfo.InvariantCulture));
+            mOut.WriteLine("INSPECT " + sim.FullName + ": on " + (sim.LotCurrent == null ? "no lot" : sim.LotCurrent.Name)
+                + "; doing " + (running == null ? "nothing" : running.GetType().Name + " " + Title((GameObject)running.Target))
+                + "; queued " + (queued.Count == 0 ? "nothing" : string.Join(", ", queued))
+                + "; wears " + (parts.Count == 0 ? "nothing" : string.Join(", ", parts))
+                + "; " + sim.SimDescription.Age + (sim.SimDescription.IsDead ? ", dead" : "") + (sim.SimDescription.AgingEnabled ? "" : ", not aging")
+                + "; needs " + string.Join(" ", needs) + (sim.Motives.HasMotive(Sims3.Gameplay.CommodityKind.GoHome) ? "; GoHome motive" : "")
+                + (sim.AutonomyDisabled ? "; free will off" : ""));
+        }
+
         private void Show(string name)
         {
             object found;
@@ -319,10 +447,34 @@ namespace DriveLifeHost
             Household household = found as Household ?? (sim == null ? null : sim.Household);
             if (lot != null) mOut.WriteLine("SHOW " + name + ": description \"" + lot.Description + "\"");
             else if (household != null) mOut.WriteLine("SHOW " + name + ": funds §" + household.FamilyFunds + ", unpaid bills §" + household.UnpaidBills);
-            else
+            List<GameObject> stored = found is Household ? household.SharedFamilyInventory.Inventory.AllObjects() : null;
+            if (stored != null && stored.Count > 0) mOut.WriteLine("SHOW " + name + ": family inventory " + string.Join(", ", stored.ConvertAll(Title)));
+            if (sim != null)
+            {
+                // The sim's inventory as the game lists it: each stack's name and how many items it holds.
+                List<GameObject> items = sim.Inventory.AllObjects();
+                List<string> stacks = new List<string>();
+                foreach (GameObject item in items)
+                {
+                    uint stack = sim.Inventory.GetStackNumber(item);
+                    if (items.Find(delegate (GameObject first) { return sim.Inventory.GetStackNumber(first) == stack; }) != item) continue;
+                    string shown = item.NameComponent != null && !string.IsNullOrEmpty(item.NameComponent.Name) ? item.NameComponent.Name : item.CatalogName;
+                    stacks.Add("\"" + HostAnswers.OneLine(shown) + "\" x" + items.FindAll(delegate (GameObject other) { return sim.Inventory.GetStackNumber(other) == stack; }).Count);
+                }
+                mOut.WriteLine("SHOW " + name + ": inventory " + (stacks.Count == 0 ? "empty" : string.Join(", ", stacks)));
+            }
+            else if (household == null && lot == null)
             {
                 GameObject obj = (GameObject)found;
                 string shown = obj.NameComponent != null && !string.IsNullOrEmpty(obj.NameComponent.Name) ? obj.NameComponent.Name : obj.CatalogName;
+                // The paint colour (the main material's first colour), whether water jets run and what stands on a parking space, as the player sees them.
+                KeyValuePair<string, Dictionary<string, Complate>> design = SimBuilder.GetPresetEntryFromPresetString(ObjectDesigner.GetObjectDesignPreset(obj.ObjectId));
+                Complate main;
+                if (design.Key != null && design.Value.TryGetValue(design.Key, out main))
+                    foreach (Complate.Variable variable in main.Variables)
+                        if (variable.Type == Complate.Variable.Types.Color) { shown += " Colour: " + variable.Value; break; }
+                if (obj is Sims3.Gameplay.Objects.Decorations.Fountain) shown += ((Sims3.Gameplay.Objects.Decorations.Fountain)obj).IsOn ? " (running)" : " (off)";
+                if (obj is ParkingSpace) shown += ((ParkingSpace)obj).GetParkedVehicle() == null ? " (free)" : " (parked: " + Title((GameObject)((ParkingSpace)obj).GetParkedVehicle()) + ")";
                 mOut.WriteLine("SHOW " + name + ": " + HostAnswers.OneLine(shown));
             }
         }

@@ -524,9 +524,9 @@ namespace VelvaLia.DriveLife
                         // as teleports or resets, so neither wears the car or triggers a fine.
                         if (distance > 0.05f && distance <= 500f)
                         {
-                            // Active ride-around trips are skipped here, so fuel, condition and
-                            // cleanliness are not charged twice for the same movement.
-                            if (!DriveLifeRideAround.IsActiveRide(driver, car))
+                            // Active ride-around trips, and their drive home, are skipped here, so fuel,
+                            // condition and cleanliness are not charged twice for the same movement.
+                            if (!DriveLifeRideAround.IsActiveRide(driver, car) && !(driver.CurrentInteraction is DriveLifeRideAround))
                                 ConsumeVehicleByDistance(car, distance);
                             TryIssueDirtyCarFine(car, GetOrCreateState(car));
                         }

@@ -180,6 +180,7 @@ namespace VelvaLia.DriveLife
             {
                 Sim sim = sims[i];
                 if (sim == null || sim.HasBeenDestroyed || !IsAutoCenterSelectableSim(sim)) continue;
+                EnsureAutoCenterCustomerQueueGuard(sim);
 
                 // Pairs are collected first and removed afterwards, so the list is not changed
                 // while it is enumerated.

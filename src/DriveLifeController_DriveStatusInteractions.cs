@@ -571,8 +571,8 @@ namespace VelvaLia.DriveLife
                 RemovePairFromCar(car, removed[i]);
 
             // Old placeholders are cleared before new ones are added, so repeated refreshes do not
-            // pile up blocked entries.
-            RemoveCriticalTravelShadows(car);
+            // pile up blocked entries; a refresh that found no stock items left keeps them.
+            if (labels.Count > 0 || serviceInProgress) RemoveCriticalTravelShadows(car);
 
             // During a running auto-center service the stock travel options are hidden with no
             // placeholder entries at all.

@@ -67,7 +67,7 @@ namespace VelvaLia.DriveLife
         {
             // Conditions checked in Test can change between queuing and running, for example the
             // canister was destroyed or picked up, so they are checked again here.
-            if (this.Actor == null || this.Target == null || this.Actor.Inventory == null || this.Target.HasBeenDestroyed)
+            if (this.Actor == null || this.Target == null || this.Actor.Inventory == null || this.Target.HasBeenDestroyed || this.Target.InInventory)
             {
                 return false;
             }

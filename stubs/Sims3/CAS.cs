@@ -71,7 +71,7 @@ namespace Sims3.SimIFace.CAS
 
     public enum OutfitCategories : uint { None = 0, Everyday = 1, Formalwear = 2, Sleepwear = 4, Swimwear = 8, Athletic = 16, Career = 32, Special = 64 }
 
-    public enum BodyTypes { None, UpperBody, LowerBody, FullBody, Shoes, Overwear }
+    public enum BodyTypes { None, UpperBody, LowerBody, FullBody, Shoes, Overwear, Hair }
 
     /// <summary>One piece of an outfit: the part's resource and the body slot it fills.</summary>
     public partial struct CASPart

@@ -103,7 +103,10 @@ namespace Sims3.Gameplay.Objects.Electronics
             public override bool Run() { return Target != null && Target.UseComputerFor(this, "UseComputer"); }
         }
 
-        /// <summary>Moves the sim to the computer, takes it for the interaction, does the activity and leaves.</summary>
+        /// <summary>
+        /// Moves the sim to the computer and takes it for the interaction; the sim keeps at the activity
+        /// until it is cancelled or something user-directed is queued after it, then leaves.
+        /// </summary>
         private bool UseComputerFor(Interaction<Sim, Computer> interaction, string activity)
         {
             Sim actor = interaction.Actor;
@@ -112,9 +115,10 @@ namespace Sims3.Gameplay.Objects.Electronics
             interaction.StandardEntry();
             interaction.BeginCommodityUpdates();
             interaction.AnimateSim(activity);
-            interaction.EndCommodityUpdates(true);
+            bool succeeded = interaction.DoLoop(ExitReason.Canceled | ExitReason.UserDirectedNext, null, interaction.mCurrentStateMachine);
+            interaction.EndCommodityUpdates(succeeded);
             interaction.StandardExit();
-            return true;
+            return succeeded;
         }
     }
 }
@@ -127,8 +131,11 @@ namespace Sims3.Store.Objects
     /// </summary>
     public partial class FixerCar : GameObject
     {
-        /// <summary>Progress one pass of a work loop adds.</summary>
-        public const float kProgressPerLoop = 0.01f;
+        /// <summary>Progress one pass of a work loop (a game second) adds: one sim alone repairs the car in 16384 game seconds
+        /// (about four and a half hours); a power of two, so the sum reaches 1 exactly.</summary>
+        public const float kProgressPerLoop = 1f / 16384f;
+        /// <summary>Loop seconds of one work session (a game hour); then the sim stops until it takes the car up again.</summary>
+        public const float kSessionSeconds = 60f * 60f;
         public float mPercentComplete;
         public bool mIsCarAnimationPlaying;
 
@@ -147,6 +154,7 @@ namespace Sims3.Store.Objects
         {
             if (!IsComplete || HasBeenDestroyed) return;
             FixerCarFixed fixedCar = new FixerCarFixed();
+            fixedCar.CatalogName = CatalogName;
             fixedCar.Level = Level;
             fixedCar.SetPosition(Position);
             fixedCar.SetForward(ForwardVector);
@@ -161,7 +169,7 @@ namespace Sims3.Store.Objects
             public void WorkOnCarLoop(StateMachineClient smc, InteractionInstance.LoopData loopData)
             {
                 Target.mPercentComplete = Math.Min(1f, Target.mPercentComplete + kProgressPerLoop);
-                if (Target.IsComplete) Actor.AddExitReason(ExitReason.CustomObjectInteractionCompleted);
+                if (Target.IsComplete || loopData.mLifeTime + InteractionInstance.kLoopStepSeconds >= kSessionSeconds) Actor.AddExitReason(ExitReason.CustomObjectInteractionCompleted);
             }
 
             public override bool Run()
@@ -174,7 +182,9 @@ namespace Sims3.Store.Objects
                 StartStages();
                 EnterStateMachine("fixercar_store", "EnterSim", "x");
                 AnimateSim(JobName);
+                Target.mIsCarAnimationPlaying = true;
                 bool succeeded = DoLoop(ExitReason.Canceled | ExitReason.CustomObjectInteractionCompleted, WorkOnCarLoop, mCurrentStateMachine);
+                Target.mIsCarAnimationPlaying = false;
                 AnimateSim("ExitSim");
                 EndCommodityUpdates(succeeded);
                 StandardExit();

@@ -79,6 +79,8 @@ namespace Sims3.Gameplay.Interactions
         UserCanceled = 0x2,
         CanceledByScript = 0x4,
         Canceled = UserCanceled | CanceledByScript,
+        /// <summary>A user-directed interaction was queued while the sim was busy; what the sim does idly ends for it.</summary>
+        UserDirectedNext = 0x8,
         DestinationMoved = 0x10,
         CustomObjectInteractionCompleted = 0x80,
     }
@@ -312,8 +314,16 @@ namespace Sims3.Gameplay.Interactions
         {
             if (interaction == null || mInteractionList.Contains(interaction)) return false;
             mInteractionList.Add(interaction);
+            TellRunningOfUserDirected(interaction);
             OnQueueChanged();
             return true;
+        }
+
+        /// <summary>A newly queued user-directed interaction (not autonomous) gives the busy sim UserDirectedNext, which ends what it does idly.</summary>
+        private void TellRunningOfUserDirected(InteractionInstance interaction)
+        {
+            if (mSim != null && RunningInteraction != null && !interaction.Autonomous && interaction.GetPriority().Level >= InteractionPriorityLevel.UserDirected)
+                mSim.AddExitReason(ExitReason.UserDirectedNext);
         }
 
         /// <summary>Puts the interaction right after the running one (first when nothing runs).</summary>
@@ -323,6 +333,7 @@ namespace Sims3.Gameplay.Interactions
             InteractionInstance running = RunningInteraction;
             int index = running == null ? 0 : mInteractionList.IndexOf(running) + 1;
             mInteractionList.Insert(index, interaction);
+            TellRunningOfUserDirected(interaction);
             OnQueueChanged();
             return true;
         }

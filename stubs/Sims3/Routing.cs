@@ -94,7 +94,8 @@ namespace Sims3.SimIFace
         /// <summary>False for short walks to an object or a slot, which never use a car.</summary>
         internal bool mAllowVehicle = true;
 
-        public int ExitReasonsInterrupt;
+        /// <summary>The sim's exit reasons that stop the route where the mover is: a cancel, unless the caller clears them.</summary>
+        public int ExitReasonsInterrupt = (int)Sims3.Gameplay.Interactions.ExitReason.Canceled;
         public bool DoRouteFail = true;
 
         internal Route(GameObject owner) { mOwner = owner; }
@@ -558,7 +559,7 @@ namespace Sims3.Gameplay.Actors
                 for (uint segment = route.GetCurrentSegment(); segment < route.SegmentCount; segment++)
                 {
                     route.EnterSegment(segment);
-                    if (route.mStopRequested || HasBeenDestroyed) { completed = false; break; }
+                    if (route.mStopRequested || HasBeenDestroyed || HasExitReason((Sims3.Gameplay.Interactions.ExitReason)route.ExitReasonsInterrupt)) { completed = false; break; }
                     Vector3 from = mover.Position;
                     Vector3 to = route.GetPoint(segment + 1);
                     mover.SetForward(Route.FlatDirection(to - from, mover.ForwardVector));

@@ -51,11 +51,14 @@ namespace Sims3.SimIFace
             if (OnScriptError != null) OnScriptError(name, e);
         }
 
-        /// <summary>The running task waits the given ticks (at least one); on the host's own thread nothing waits.</summary>
+        /// <summary>The running task waits the given ticks (at least one); on the host's own thread nothing waits.
+        /// Sleep(0) yields one simulator frame, which takes real time as in the game at normal speed (a tick a 60th of a second),
+        /// so a script that polls the wall clock with it sees real time pass.</summary>
         public static void Sleep(uint ticks)
         {
             ScriptTask task = tCurrent;
             if (task == null) return;
+            if (ticks == 0) Thread.Sleep(1000 / 60);
             task.WakeAt = SimClock.CurrentTicks + Math.Max(1L, (long)ticks);
             sHostTurn.Release();
             task.Resume.Wait();

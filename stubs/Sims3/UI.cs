@@ -404,7 +404,7 @@ namespace Sims3.UI
     public static partial class ObjectPickerDialog
     {
         /// <summary>
-        /// Shows the rows; the host's next answer picks rows by item or by the text of a column, several
+        /// Shows the rows; the host's next answer picks rows by item, by the text of a column or by row number, several
         /// separated by '|' (up to numSelectableRows). No answer, "cancel" or no match gives null.
         /// </summary>
         public static List<RowInfo> Show(bool modal, ModalDialog.PauseMode pauseMode, string title, string okText, string cancelText,
@@ -451,6 +451,9 @@ namespace Sims3.UI
                 foreach (ColumnInfo column in row.ColumnInfo)
                     if (column != null && string.Equals(column.Text, wanted, StringComparison.OrdinalIgnoreCase)) return row;
             }
+            // Else a number N is the picker's row N, counted from 1.
+            int number;
+            if (int.TryParse(wanted, out number) && number >= 1 && number <= rows.Count) return rows[number - 1];
             return null;
         }
 

@@ -34,7 +34,7 @@ namespace Sims3.Gameplay.Abstracts
         public int Level;
         public bool HasBeenDestroyed;
         public Inventory mParentInventory;
-        public GameObject Parent;
+        public GameObject Parent { get; set; }
         public string CatalogName;
         public ResourceKey mResourceKey;
         public readonly List<Sim> ActorsUsingMe = new List<Sim>();
@@ -122,9 +122,10 @@ namespace Sims3.Gameplay.Abstracts
             if (!CanAdd(g) || Contains(g)) return false;
             if (g.mParentInventory != null) g.mParentInventory.TryToRemove(g, false);
             List<GameObject> target = null;
+            // A stack takes what stacks with its first object, up to that object's capacity (0 or less: no limit).
             if (stack)
                 foreach (List<GameObject> s in mStacks)
-                    if (s.Count > 0 && s[0].StacksWith(g) && s.Count < Math.Max(1, s[0].GetStackCapacity())) { target = s; break; }
+                    if (s.Count > 0 && s[0].StacksWith(g) && (s[0].GetStackCapacity() <= 0 || s.Count < s[0].GetStackCapacity())) { target = s; break; }
             if (target == null) { target = new List<GameObject>(); mStacks.Add(target); }
             target.Add(g);
             g.mParentInventory = this;
@@ -258,16 +259,28 @@ namespace Sims3.Gameplay.Actors
         }
     }
 
-    /// <summary>Motives as plain values from -100 to 100.</summary>
+    /// <summary>
+    /// Motives as plain values from -100 to 100. The six needs fall kNeedDecayPerHour a game hour from
+    /// when they were last set; GoHome (the pull of home that sends a sim home) is there from the start.
+    /// </summary>
     public partial class Motives
     {
+        public const float kNeedDecayPerHour = 10f;
+        private static readonly CommodityKind[] sNeeds = { CommodityKind.Hunger, CommodityKind.Fun, CommodityKind.Energy, CommodityKind.Hygiene, CommodityKind.Social, CommodityKind.Bladder };
         private readonly Dictionary<CommodityKind, float> mValues = new Dictionary<CommodityKind, float>();
-        public Motives() { foreach (CommodityKind k in new CommodityKind[] { CommodityKind.Hunger, CommodityKind.Fun, CommodityKind.Energy, CommodityKind.Hygiene, CommodityKind.Social, CommodityKind.Bladder }) mValues[k] = 50f; }
+        private readonly Dictionary<CommodityKind, long> mSetAt = new Dictionary<CommodityKind, long>();
+        public Motives() { foreach (CommodityKind k in sNeeds) SetValue(k, 50f); mValues[CommodityKind.GoHome] = 0f; }
         public bool HasMotive(CommodityKind kind) { return mValues.ContainsKey(kind); }
-        public void CreateMotive(CommodityKind kind) { if (!mValues.ContainsKey(kind)) mValues[kind] = 0f; }
+        public void CreateMotive(CommodityKind kind) { if (!mValues.ContainsKey(kind)) SetValue(kind, 0f); }
         public void RemoveMotive(CommodityKind kind) { mValues.Remove(kind); }
-        public void SetValue(CommodityKind kind, float value) { mValues[kind] = Math.Max(-100f, Math.Min(100f, value)); }
-        public float GetValue(CommodityKind kind) { float v; return mValues.TryGetValue(kind, out v) ? v : 0f; }
+        public void SetValue(CommodityKind kind, float value) { mValues[kind] = Math.Max(-100f, Math.Min(100f, value)); mSetAt[kind] = SimClock.CurrentTicks; }
+        public float GetValue(CommodityKind kind)
+        {
+            float v;
+            if (!mValues.TryGetValue(kind, out v)) return 0f;
+            if (Array.IndexOf(sNeeds, kind) < 0) return v;
+            return Math.Max(-100f, v - kNeedDecayPerHour * (SimClock.CurrentTicks - mSetAt[kind]) / SimClock.ConvertToTicks(1f, TimeUnit.Hours));
+        }
     }
 
     public partial class SkillManager
@@ -432,7 +445,14 @@ namespace Sims3.Gameplay.Core
         {
             Type type;
             if (!sClassesByName.TryGetValue(name, out type)) type = FindType(name);
-            return Make(type, ResourceKey.kInvalidResourceKey);
+            return Make(type, KeyOf(type));
+        }
+
+        /// <summary>The catalogue key registered for the class, if any.</summary>
+        private static ResourceKey KeyOf(Type type)
+        {
+            foreach (KeyValuePair<ulong, Type> entry in sClassesByInstance) if (entry.Value == type) return new ResourceKey(entry.Key, 0x319e4f1dU, 0u);
+            return ResourceKey.kInvalidResourceKey;
         }
 
         /// <summary>The key's instance names a registered class, else the class name given does.</summary>
@@ -452,7 +472,7 @@ namespace Sims3.Gameplay.Core
         {
             Type type;
             if (!sClassesByName.TryGetValue(name, out type) && className != null) type = FindType(className);
-            return Place(Make(type, ResourceKey.kInvalidResourceKey) as GameObject, position, level, forward);
+            return Place(Make(type, KeyOf(type)) as GameObject, position, level, forward);
         }
 
         private static IGameObject Make(Type type, ResourceKey key)

@@ -20,7 +20,7 @@ namespace DriveLife.Tests
         {
             string output = Scenario.Run(Scenario.Town + "load\ncar Coupe Drive \"Maple Home\" 14 20\nplace Coupe\nshow Coupe\nmenu \"Ann Drive\" Coupe\n");
             Assert.Contains("SHOW Coupe: Owner: household Drive Fuel: 100% Condition: 100% Cleanliness: 100%", output);
-            Assert.Contains("MENU Ann Drive -> Coupe:\n  Go for a Drive", output.Replace("\r", ""));
+            Assert.Matches("MENU Ann Drive -> Coupe:(\n  [^\n]*)*\n  Go for a Drive\n", output.Replace("\r", ""));
         }
 
         [Fact]
