@@ -463,7 +463,9 @@ namespace Sims3.Gameplay.Actors
     public partial class Sim
     {
         /// <summary>How far a walking sim gets in one game second.</summary>
-        public const float kWalkSpeed = 2f;
+        public const float kWalkSpeed = 0.25f;
+        /// <summary>Game seconds that getting into a car and starting it takes.</summary>
+        public const uint kBoardingSeconds = 45;
         private Vehicle mReservedVehicle;
         private Vehicle mPreferredVehicle;
         internal string mLastSoloAnimation;
@@ -543,9 +545,12 @@ namespace Sims3.Gameplay.Actors
             if (car == null && seatedIn != null && ReferenceEquals(seatedIn.Driver, this)) seatedIn.GetOut(this, false);
             if (car != null)
             {
+                bool boarding = !ReferenceEquals(car.Driver, this);
                 car.TakeDriver(this);
                 mover = car;
                 if (SimRoutingComponent != null) SimRoutingComponent.RaisePreCarFollowRoute(this);
+                // Getting in and starting the car takes the sim a while.
+                if (boarding) Simulator.Sleep(kBoardingSeconds);
             }
             if (RoutingComponent != null) RoutingComponent.SetCurrentRouteAction(action);
             if (car != null && car.RoutingComponent != null) car.RoutingComponent.SetCurrentRouteAction(action);

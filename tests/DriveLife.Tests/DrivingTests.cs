@@ -37,9 +37,10 @@ namespace DriveLife.Tests
         {
             string output = Scenario.Run(Scenario.Town + Drive + Speed(3, 50) + "wait 5\n" + ShowSedan + "wait 80\n" + ShowSedan +
                 "show \"Home Spot\"\nmenu \"Ann Drive\" Sedan\n");
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 70% Condition: 85% Cleanliness: 99%", output);
+            // Getting in takes 45 of the first 2 minutes, so about 60 units go at speed 2, all the rest at speed 3 (1.75 x).
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 74% Condition: 87% Cleanliness: 99%", output);
             Assert.Contains("NOTICE: DriveLife: only 2% fuel remains. The car is returning home.", output);
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 2% Condition: 5% Cleanliness: 90%", output);
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 2% Condition: 3% Cleanliness: 90%", output);
             Assert.Contains("SHOW Home Spot: Home Spot (parked: Sedan)", output);
             Assert.Contains("  (greyed) Go for a Drive -- Only 2% emergency fuel remains. Refuel the car first.", output);
         }
@@ -78,10 +79,10 @@ namespace DriveLife.Tests
         [Fact]
         public void AnEverydayTripWearsTheCarOnceByTheDistanceItDrove()
         {
-            // About 960 of the 987 units to the far plaza's curb are sampled (the last quarter minute is not).
+            // About 977 of the 987 units to the far plaza's curb are sampled (the last 10, driven after the last quarter-minute sample, are not).
             string output = Scenario.Run(Scenario.Town + "lot \"Far Plaza\" 1000 0 community\nload\nanswer \"Far Plaza\"\n" +
                 "click \"Ann Drive\" Sedan \"Visit Community Lot\"\nwait 20\n" + ShowSedan + "look \"Far Plaza\"\n");
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 58% Condition: 79% Cleanliness: 98%", output);
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 57% Condition: 79% Cleanliness: 98%", output);
             Assert.Contains("LOOK Far Plaza: sims Ann Drive;", output);
         }
 

@@ -18,9 +18,9 @@ namespace DriveLife.Tests
             "click \"Ann Drive\" \"Plaza PC\" \"Found an Auto Center on This Lot\"\nwait 30\n";
 
         private static string Put(string sim, string can) { return "click \"" + sim + "\" " + can + " \"Put in Inventory\"\nwait 5\n"; }
-        private const string TopUp = "click \"Dee Drive\" Sedan \"Top Up Fuel\"\nwait 5\n";
+        private const string TopUp = "click \"Dee Drive\" Sedan \"Top Up Fuel\"\nwait 20\n";
         /// <summary>The player switches to the Other household, whose Cal buys a can from Ann.</summary>
-        private const string Buy = "click \"Cal Other\" \"Ann Drive\" \"Buy Fuel (§150)\"\nwait 15\nshow \"Cal Other\"\n";
+        private const string Buy = "click \"Cal Other\" \"Ann Drive\" \"Buy Fuel (§150)\"\nwait 30\nshow \"Cal Other\"\n";
 
         private static string Stack(string percent, int count) { return "\"" + Can + " (" + percent + "%, " + count + " items)\" x" + count; }
 
@@ -45,7 +45,7 @@ namespace DriveLife.Tests
             // With §100 left the purchase stops before the dialog.
             Assert.Contains("NOTICE: Drive Life: insufficient funds. A full fuel can costs §150.", output);
             Assert.Contains("SHOW Cal Other: funds §100", output);
-            Assert.Equal(1, Regex.Matches(output, "ASK:").Count);
+            Assert.Single(Regex.Matches(output, "ASK:"));
             Assert.Equal(2, Regex.Matches(output, "SHOW Cal Other: inventory empty").Count);
         }
 

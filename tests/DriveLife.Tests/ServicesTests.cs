@@ -7,7 +7,7 @@ namespace DriveLife.Tests
     public class ServicesTests
     {
         /// <summary>
-        /// Ann's Sedan at home, 2000 units from the plaza (the drive there leaves fuel 14%, condition 57%, cleanliness 96%);
+        /// Ann's Sedan at home, 2000 units from the plaza (the drive there leaves fuel 13% (12.7...), condition 56% (56.36...), cleanliness 96%);
         /// on the plaza four spaces (P1 refueling, P2 car wash, P3 repairs, P4 unassigned), a fuel pump and car wash jets,
         /// and the founder Fay of another household. MECHANIC adds Cal of a third household as permanent mechanic.
         /// </summary>
@@ -91,12 +91,12 @@ namespace DriveLife.Tests
         {
             string output = Seen(Scenario.Run(Center() + Trip("Refuel Car") + "show Sedan\nmenu \"Ann Drive\" Pump\n" + Pay("Pump", "Pay for Refueling") +
                 "show Drive\nshow Other\n"));
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 14%", output);
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 13%", output);
             Assert.Contains("MENU Ann Drive -> Pump:\n  Auto Center... / Pay for Refueling\n", output);
-            // ceil((100 - 14.0...) x 5)
-            Assert.Contains("DIALOG: Drive Life — Auto Center | Thank you for your payment! Refueling: §430. The car will be refueled within 15 Sim minutes.", output);
-            Assert.Contains("SHOW Drive: funds §9570, unpaid bills §0", output);
-            Assert.Contains("SHOW Other: funds §3430, unpaid bills §0", output);
+            // ceil((100 - 12.7...) x 5), the fuel shown as 13%
+            Assert.Contains("DIALOG: Drive Life — Auto Center | Thank you for your payment! Refueling: §437. The car will be refueled within 15 Sim minutes.", output);
+            Assert.Contains("SHOW Drive: funds §9563, unpaid bills §0", output);
+            Assert.Contains("SHOW Other: funds §3437, unpaid bills §0", output);
         }
 
         [Fact]
@@ -104,12 +104,12 @@ namespace DriveLife.Tests
         {
             string output = Seen(Scenario.Run(Center() + Trip("Repair Car") + Pay("Fay Other", "Pay for Repairs") + "menu \"Ann Drive\" \"Fay Other\"\n" +
                 "answer 4\n" + Pay("Fay Other", "Pay for Painting After Repairs (§3500)") + "show Drive\n"));
-            // ceil((100 - 57.0...) x 35); the paint is booked behind the repair.
-            Assert.Contains("Thank you for your payment! Repairs: §1505. Repairs take 4 Sim hours.", output);
+            // ceil((100 - 56.36...) x 35), the condition shown as 56%; the paint is booked behind the repair.
+            Assert.Contains("Thank you for your payment! Repairs: §1528. Repairs take 4 Sim hours.", output);
             Assert.Contains("  Auto Center... / Pay for Painting After Repairs (§3500)\n", output);
             Assert.Contains("PICKER: Choose a color — painting §3500 | 1=Red; 2=Black; 3=White; 4=Blue;", output);
             Assert.Contains("Thank you for your payment! Painting: §3500. Painting will begin after repairs and take 3 Sim hours.", output);
-            Assert.Contains("SHOW Drive: funds §4995, unpaid bills §0", output);
+            Assert.Contains("SHOW Drive: funds §4972, unpaid bills §0", output);
         }
 
         [Fact]
@@ -121,9 +121,9 @@ namespace DriveLife.Tests
             Assert.Contains("CLICK: Ann Drive -> Pay for Refueling\nNOTICE: Drive Life: the administrator is unavailable.", far);
             string output = Seen(Scenario.Run(Center(300, "Oak Plaza", true) + Trip("Refuel Car") + Pay("Pump", "Pay for Refueling") +
                 "funds Drive 200\n" + Pay("Pump", "Pay for Refueling") + "wait 20\n" + Pay("Pump", "Pay for Refueling") + "show Drive\n"));
-            Assert.Contains("NOTICE: Drive Life: insufficient funds. Required: §430.", output);
+            Assert.Contains("NOTICE: Drive Life: insufficient funds. Required: §437.", output);
             Assert.Contains("NOTICE: Drive Life: the fuel tank is already 100% full.", output);
-            Assert.Contains("SHOW Drive: funds §70, unpaid bills §0", output);
+            Assert.Contains("SHOW Drive: funds §63, unpaid bills §0", output);
         }
 
         [Fact]
@@ -133,10 +133,10 @@ namespace DriveLife.Tests
                 "click \"Ann Drive\" Sedan \"Park at Car Wash\"\n" + Pay("Jets", "Pay for Car Wash") + "show Jets\nmenu \"Ann Drive\" Sedan\nwait 80\nshow Sedan\n" +
                 "wait 80\nshow Jets\nwait 20\nshow Sedan\nshow Jets\nmenu \"Ann Drive\" Sedan\n"));
             Assert.Matches("SHOW Sedan: Owner: Ann Drive Fuel: [2-9][0-9]%", output);
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 100% Condition: 57% Cleanliness: 96%", output);
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 100% Condition: 56% Cleanliness: 96%", output);
             Assert.Contains("Car wash: §400. The car wash takes 3 Sim hours.", output);
-            Assert.Contains("SHOW Jets: Jets (running)\nMENU Ann Drive -> Sedan:\nSHOW Sedan: Owner: Ann Drive Fuel: 100% Condition: 57% Cleanliness: 98%", output);
-            Assert.Contains("SHOW Jets: Jets (running)\nSHOW Sedan: Owner: Ann Drive Fuel: 100% Condition: 57% Cleanliness: 100%", output);
+            Assert.Contains("SHOW Jets: Jets (running)\nMENU Ann Drive -> Sedan:\nSHOW Sedan: Owner: Ann Drive Fuel: 100% Condition: 56% Cleanliness: 98%", output);
+            Assert.Contains("SHOW Jets: Jets (running)\nSHOW Sedan: Owner: Ann Drive Fuel: 100% Condition: 56% Cleanliness: 100%", output);
             Assert.Contains("Cleanliness: 100% Colour: 0.50,0.50,0.52,1.000\nSHOW Jets: Jets (off)", output);
             Assert.Contains("  Go for a Drive\n", Menus(output, "Ann Drive -> Sedan")[1]);
         }
@@ -148,9 +148,9 @@ namespace DriveLife.Tests
                 "answer 4\n" + Pay("Fay Other", "Pay for Painting After Repairs (§3500)") + "wait 300\nshow Sedan\n" +
                 "click \"Fay Other\" \"Cal Crew\" \"Assign as Mechanic\"\nwait 245\nshow Sedan\nwait 200\nshow Sedan\n"));
             // Without a mechanic nothing moves; the paint follows the repair and brings the chosen blue.
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 14% Condition: 57% Cleanliness: 96% Colour: 0.50,0.50,0.52,1.000", output);
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 14% Condition: 100% Cleanliness: 96% Colour: 0.50,0.50,0.52,1.000", output);
-            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 14% Condition: 100% Cleanliness: 96% Colour: 0.08,0.18,0.83,1.000", output);
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 13% Condition: 56% Cleanliness: 96% Colour: 0.50,0.50,0.52,1.000", output);
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 13% Condition: 100% Cleanliness: 96% Colour: 0.50,0.50,0.52,1.000", output);
+            Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 13% Condition: 100% Cleanliness: 96% Colour: 0.08,0.18,0.83,1.000", output);
         }
 
         [Fact]

@@ -112,7 +112,7 @@ namespace DriveLife.Tests
         public void SimsWithoutAccessAreSentHomeFromTheCenterLotAndTheirVisitsThereCancelled()
         {
             string output = Scenario.Run(Center("sim \"Dee Other\" Other \"Oak Plaza\" female\nsim \"Eve Drive\" Drive \"Oak Plaza\" female\n" +
-                "sim \"Fay Other\" Other \"Pine Home\" female\n") + "wait 2\nvisit \"Fay Other\" \"Oak Plaza\"\nwait 10\n" +
+                "sim \"Fay Other\" Other \"Pine Home\" female\n") + "wait 2\nvisit \"Fay Other\" \"Oak Plaza\"\nwait 60\n" +
                 "inspect \"Dee Other\"\ninspect \"Eve Drive\"\ninspect \"Fay Other\"\ninspect \"Cal Other\"\n");
             // Dee, of another household and without a role, is sent home; Fay's visit is stopped on the way.
             Assert.StartsWith("on Pine Home; doing nothing; queued nothing;", Inspected(output, "Dee Other")[0]);
@@ -120,6 +120,21 @@ namespace DriveLife.Tests
             // A sim of the player's household and the staff stay.
             Assert.StartsWith("on Oak Plaza;", Inspected(output, "Eve Drive")[0]);
             Assert.StartsWith("on Oak Plaza;", Inspected(output, "Cal Other")[0]);
+        }
+
+        [Fact]
+        public void ACustomerWhoJustArrivedIsNotSentHomeByItsOwnFreeWillFor45Minutes()
+        {
+            string output = Scenario.Run("lot \"Maple Home\" 0 0 residential\nlot \"Oak Plaza\" 2000 0 community\nhousehold Drive 10000 \"Maple Home\"\n" +
+                "sim \"Ann Drive\" Drive \"Maple Home\" female\ncar Sedan Drive \"Maple Home\" 10 20\nobject computer \"Plaza PC\" \"Oak Plaza\"\n" +
+                "object parking P4 \"Oak Plaza\" 20 5\nhousehold Other 3000\nsim \"Fay Other\" Other \"Oak Plaza\" female\nactive Drive\nload\n" +
+                "click \"Fay Other\" \"Plaza PC\" \"Found an Auto Center on This Lot\"\nclick \"Ann Drive\" Sedan \"Drive to Auto Center\"\nwait 75\n" +
+                "autonomy \"Ann Drive\"\nwait 10\ninspect \"Ann Drive\"\nwait 40\nautonomy \"Ann Drive\"\nwait 30\ninspect \"Ann Drive\"\n");
+            string[] ann = Inspected(output, "Ann Drive");
+            // Her free will sends her home both times; only the second, after the guard's 45 minutes, is let go.
+            Assert.Equal(2, Regex.Matches(output, "AUTONOMY: Ann Drive -> GoHome Maple Home").Count);
+            Assert.StartsWith("on Oak Plaza; doing nothing;", ann[0]);
+            Assert.StartsWith("on Maple Home;", ann[1]);
         }
     }
 }
