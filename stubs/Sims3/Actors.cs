@@ -13,27 +13,11 @@ namespace Sims3.Gameplay.Actors
     }
 }
 
-namespace Sims3.Gameplay.CAS
-{
-    public partial class SimDescription
-    {
-    }
-}
-
 namespace Sims3.Gameplay.Core
 {
-    public partial class Household
-    {
-    }
     public partial class Lot : Sims3.Gameplay.Abstracts.GameObject
     {
     }
-    public static partial class LotManager { }
-    public static partial class GlobalFunctions { }
-}
-namespace Sims3.Gameplay.Abstracts
-{
-    public partial class Inventory { }
 }
 namespace Sims3.Gameplay.Objects.Electronics
 {
@@ -42,11 +26,6 @@ namespace Sims3.Gameplay.Objects.Electronics
 namespace Sims3.Gameplay.Objects.Decorations.Mimics
 {
     public partial class SculpturePlantIvyBallTopiarySmall : Sims3.Gameplay.Abstracts.GameObject { }
-}
-namespace Sims3.Gameplay.Core
-{
-    public partial class GoHome : Sims3.Gameplay.Interactions.InteractionInstance { }
-    public partial class VisitCommunityLot : Sims3.Gameplay.Interactions.InteractionInstance { }
 }
 namespace Sims3.Gameplay.Interfaces
 {

@@ -3,6 +3,8 @@ using System.Text.RegularExpressions;
 using VelvaLia.DriveLife;
 using Xunit;
 
+using static DriveLife.Tests.Scenario;
+
 namespace DriveLife.Tests
 {
     public class FinesTests
@@ -12,12 +14,6 @@ namespace DriveLife.Tests
         {
             return Scenario.Town.Replace("household Drive 5000", "household Drive " + funds) +
                 "lot \"Far Plaza\" 33000 0 community\nobject taxi Cab \"Maple Home\" 5 5\nobject taxi Cab2 \"Maple Home\" 8 5\nload\n";
-        }
-
-        /// <summary>The output without its EXPORT lines, so that what the player sees can be read in order.</summary>
-        private static string Seen(string output)
-        {
-            return Regex.Replace(output.Replace("\r", ""), "^EXPORT: .*\n", "", RegexOptions.Multiline);
         }
 
         private const string DriveFar = "visit \"Ann Drive\" \"Far Plaza\"\nwait 300\n";

@@ -4,6 +4,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
+using static DriveLife.Tests.Scenario;
+
 namespace DriveLife.Tests
 {
     /// <summary>The Fixer Upper project car: the mechanics' work on it, its sale to a townie and the bay's refill.</summary>
@@ -15,13 +17,10 @@ namespace DriveLife.Tests
             "object projectcar Project \"Oak Plaza\" 20 20\nsim \"Bob Drive\" Drive \"Oak Plaza\" male\n" +
             "lot \"Pine Home\" 0 100 residential\nhousehold Other 3000 \"Pine Home\"\n" +
             "sim \"Eve Other\" Other \"Pine Home\" female\ncar Coupe Other \"Pine Home\" 10 20\nsim \"Cal Other\" Other \"Oak Plaza\" male\n";
-        private const string Found = "click \"Ann Drive\" \"Plaza PC\" \"Found an Auto Center on This Lot\"\n";
         private const string Master = "click \"Ann Drive\" \"Cal Other\" \"Assign as Mechanic\"\n";
         private const string Hire = "click \"Bob Drive\" \"Ann Drive\" \"Apply for a Mechanic Job\"\n";
-        private const string Status = "click \"Ann Drive\" \"Plaza PC\" \"Auto Center Status\"\n";
         private const int kStep = 5;
 
-        private static string Lf(string output) { return output.Replace("\r", ""); }
 
         private static string[] Menus(string output, string actorToTarget)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DriveLife.Tests
@@ -26,6 +27,17 @@ namespace DriveLife.Tests
                 return output;
             }
         }
+
+        /// <summary>The output without its EXPORT lines, so that what the player sees can be read in order.</summary>
+        public static string Seen(string output)
+        {
+            return Regex.Replace(output.Replace("\r", ""), "^EXPORT: .*\n", "", RegexOptions.Multiline);
+        }
+
+        public static string Lf(string output) { return output.Replace("\r", ""); }
+
+        public const string Found = "click \"Ann Drive\" \"Plaza PC\" \"Found an Auto Center on This Lot\"\n";
+        public const string Status = "click \"Ann Drive\" \"Plaza PC\" \"Auto Center Status\"\n";
 
         /// <summary>The Drive household at home with its car, and a community lot.</summary>
         public const string Town =

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
+using static DriveLife.Tests.Scenario;
+
 namespace DriveLife.Tests
 {
     /// <summary>Customer services at the auto center: the trips, moving between spaces, paying and each paid service to its end.</summary>
@@ -28,12 +30,6 @@ namespace DriveLife.Tests
         private static string Trip(string service) { return "click \"Ann Drive\" Sedan \"" + service + "\"\nwait 75\n"; }
 
         private static string Pay(string at, string service) { return "click \"Ann Drive\" \"" + at + "\" \"" + service + "\"\nwait 10\n"; }
-
-        /// <summary>The output without its EXPORT lines.</summary>
-        private static string Seen(string output)
-        {
-            return Regex.Replace(output.Replace("\r", ""), "^EXPORT: .*\n", "", RegexOptions.Multiline);
-        }
 
         /// <summary>The items of each menu the actor opened on the target, in order.</summary>
         private static string[] Menus(string output, string actorToTarget)

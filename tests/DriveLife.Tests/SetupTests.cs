@@ -3,6 +3,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
+using static DriveLife.Tests.Scenario;
+
 namespace DriveLife.Tests
 {
     /// <summary>The auto center's setup: founding, status, mechanics, parking roles and the lot blueprint.</summary>
@@ -13,10 +15,7 @@ namespace DriveLife.Tests
             "object parking P1 \"Oak Plaza\" 5 5\nobject parking P2 \"Oak Plaza\" 10 5\nobject parking P3 \"Oak Plaza\" 15 5\n" +
             "sim \"Bob Drive\" Drive \"Oak Plaza\" male\nsim \"Dee Drive\" Drive \"Oak Plaza\" male\n" +
             "household Other 3000\nsim \"Cal Other\" Other \"Oak Plaza\" male\nload\n";
-        private const string Found = "click \"Ann Drive\" \"Plaza PC\" \"Found an Auto Center on This Lot\"\n";
-        private const string Status = "click \"Ann Drive\" \"Plaza PC\" \"Auto Center Status\"\n";
 
-        private static string Lf(string output) { return output.Replace("\r", ""); }
 
         /// <summary>The items of each menu the actor opened on the target, in order.</summary>
         private static string[] Menus(string output, string actorToTarget)

@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
+using static DriveLife.Tests.Scenario;
+
 namespace DriveLife.Tests
 {
     /// <summary>The auto center's staff at work: protection, the founder at the desk, wages, uniforms and who may be on the lot.</summary>
@@ -21,13 +23,10 @@ namespace DriveLife.Tests
         private const string Project = "object projectcar Fixer \"Oak Plaza\" 20 20\n";
         private const string BodyWork = "click \"Bob Drive\" Fixer \"Work on Car Body\"\nwait 65\n";
 
-        /// <summary>The output without its EXPORT lines.</summary>
-        private static string Lf(string output) { return Regex.Replace(output.Replace("\r", ""), "^EXPORT: .*\n", "", RegexOptions.Multiline); }
-
         /// <summary>Each INSPECT line of the sim, in order.</summary>
         private static string[] Inspected(string output, string sim)
         {
-            MatchCollection found = Regex.Matches(Lf(output), "^INSPECT " + Regex.Escape(sim) + ": (.*)$", RegexOptions.Multiline);
+            MatchCollection found = Regex.Matches(Seen(output), "^INSPECT " + Regex.Escape(sim) + ": (.*)$", RegexOptions.Multiline);
             string[] lines = new string[found.Count];
             for (int i = 0; i < found.Count; i++) lines[i] = found[i].Groups[1].Value;
             return lines;
@@ -84,7 +83,7 @@ namespace DriveLife.Tests
         [Fact]
         public void WagesCountOnlyTheMinutesOfRepairAndPayEachWholeTwoHours()
         {
-            string output = Lf(Scenario.Run(Center(Project) + "click \"Ann Drive\" \"Cal Other\" \"Remove Mechanic\"\n" +
+            string output = Seen(Scenario.Run(Center(Project) + "click \"Ann Drive\" \"Cal Other\" \"Remove Mechanic\"\n" +
                 BodyWork + BodyWork + "show Drive\n" + BodyWork + "show Drive\n"));
             // Two hour-long sessions count a minute short each (a session's first minute only starts the count), and the
             // break between them counts nothing: no wage yet. The third session completes the two hours.
