@@ -533,6 +533,8 @@ MaintainAutoCenterCarSales(lot);
                     if (sim.SimDescription != null &&
                         IsAutoCenterPermanentStaff(sim.SimDescription))
                     {
+                        // The lock recorded under this description belongs to the Sim that this one replaces.
+                        sAutoCenterStaffAutonomyLock.Remove(sim.SimDescription.SimDescriptionId);
                         ProtectAutoCenterStaff(sim.SimDescription);
                         MaintainAutoCenterStaff();
                         AutoCenterWorkUpdate();

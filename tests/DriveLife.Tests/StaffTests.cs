@@ -36,7 +36,8 @@ namespace DriveLife.Tests
         public void FounderAndMechanicKeepFullNeedsTheirAgeAndLifeAndAreProtectedAgainAfterEachEvent()
         {
             string output = Scenario.Run(Center("") + "wait 60\ninspect \"Ann Drive\"\ninspect \"Cal Other\"\ninspect \"Bob Drive\"\n" +
-                "age \"Cal Other\" Elder\ndie \"Cal Other\"\ninspect \"Cal Other\"\nreset \"Cal Other\"\ninspect \"Cal Other\"\nwait 1\ninspect \"Cal Other\"\nautonomy \"Cal Other\"\n");
+                "age \"Cal Other\" Elder\ndie \"Cal Other\"\ninspect \"Cal Other\"\nreset \"Cal Other\"\ninspect \"Cal Other\"\nwait 1\ninspect \"Cal Other\"\nautonomy \"Cal Other\"\n" +
+                "click \"Ann Drive\" \"Cal Other\" \"Remove Mechanic\"\ninspect \"Cal Other\"\n");
             Assert.EndsWith("YoungAdult, not aging; needs 100 100 100 100 100 100; free will off", Inspected(output, "Ann Drive")[0]);
             string[] cal = Inspected(output, "Cal Other");
             Assert.EndsWith("Adult, not aging; needs 100 100 100 100 100 100; free will off", cal[0]);
@@ -45,10 +46,12 @@ namespace DriveLife.Tests
             // The age transition and the death are undone at once.
             Assert.EndsWith("Adult, not aging; needs 100 100 100 100 100 100; free will off", cal[1]);
             // A reset sim comes back with fresh needs and the pull of home; the instantiation event protects it again.
-            Assert.EndsWith("needs 100 100 100 100 100 100", cal[2]);
+            Assert.EndsWith("needs 100 100 100 100 100 100; free will off", cal[2]);
             Assert.StartsWith("on Oak Plaza;", cal[3]);
-            Assert.EndsWith("Adult, not aging; needs 100 100 100 100 100 100", cal[3]);
+            Assert.EndsWith("Adult, not aging; needs 100 100 100 100 100 100; free will off", cal[3]);
             Assert.Contains("AUTONOMY: Cal Other -> nothing", output);
+            // Dismissed, the reset mechanic gets its free will back.
+            Assert.EndsWith("Adult; needs 100 100 100 100 100 100; GoHome motive", cal[4]);
         }
 
         [Fact]
