@@ -253,9 +253,9 @@ namespace DriveLifeHost
             switch (kind)
             {
                 case "computer": obj = new Computer(); break;
-                case "parking": case "parkingspace": obj = new ParkingSpace(); break;
-                case "pump": case "fuelpump": obj = new GameObject(); obj.mResourceKey = new ResourceKey(kPetrolInstance, 0x319e4f1dU, 0u); break;
-                case "wash": case "carwash": obj = new Sims3.Gameplay.Objects.Decorations.Fountain(); obj.mResourceKey = new ResourceKey(kWashInstance, 0x319e4f1dU, 0u); break;
+                case "parking": obj = new ParkingSpace(); break;
+                case "pump": obj = new GameObject(); obj.mResourceKey = new ResourceKey(kPetrolInstance, 0x319e4f1dU, 0u); break;
+                case "wash": obj = new Sims3.Gameplay.Objects.Decorations.Fountain(); obj.mResourceKey = new ResourceKey(kWashInstance, 0x319e4f1dU, 0u); break;
                 case "taxi": obj = new Taxi(); break;
                 case "projectcar": obj = (GameObject)GlobalFunctions.CreateObjectOutOfWorld("CarFixerClassic"); break;
                 case "fuelcan": obj = (GameObject)GlobalFunctions.CreateObjectOutOfWorld(new ResourceKey(DriveLifeController.FuelCanisterObjdInstance, 0x319e4f1dU, 0u), null, null); break;

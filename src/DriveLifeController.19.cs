@@ -221,7 +221,6 @@ namespace VelvaLia.DriveLife
         private static void UpdatePaidAutoCenterServices(Lot lot)
         {
             long now = SimClock.CurrentTicks;
-            bool ended = false;
             bool washing = false;
             bool washEnded = false;
             // A copy, because starting the paint after a repair may touch the state list.
@@ -278,7 +277,6 @@ namespace VelvaLia.DriveLife
                     UpdateStateIdentity(car, state, true);
                     ApplyNativeTooltipName(car);
                     RefreshCriticalTravelRestriction(car);
-                    ended = true;
                     Log("SERVICE PAY FINISH role=" + role + " car=" + car.ObjectId);
 
                     // Paid paint after repair starts as a plain paint (role 4) the moment the
@@ -301,12 +299,6 @@ namespace VelvaLia.DriveLife
                 try { UpdateAutoCenterWashFountains(lot); }
                 catch (ResetException) { throw; }
                 catch (Exception ex) { Log("SERVICE WASH FOUNTAIN ERROR " + ex.GetType().Name); }
-            }
-            if (ended)
-            {
-                try { MaintainAutoCenterCustomerTravelLock(lot); }
-                catch (ResetException) { throw; }
-                catch (Exception ex) { Log("SERVICE CUSTOMER TRAVEL ERROR " + ex.GetType().Name); }
             }
         }
 

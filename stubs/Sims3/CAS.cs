@@ -65,11 +65,11 @@ namespace Sims3.SimIFace.CAS
     public enum CASAgeGenderFlags : uint
     {
         None = 0,
-        Baby = 0x1, Toddler = 0x2, Child = 0x4, Teen = 0x8, YoungAdult = 0x10, Adult = 0x20, Elder = 0x40,
+        Teen = 0x8, YoungAdult = 0x10, Adult = 0x20, Elder = 0x40,
         Male = 0x1000, Female = 0x2000
     }
 
-    public enum OutfitCategories : uint { None = 0, Everyday = 1, Formalwear = 2, Sleepwear = 4, Swimwear = 8, Athletic = 16, Career = 32, Special = 64 }
+    public enum OutfitCategories : uint { None = 0, Everyday = 1, Special = 64 }
 
     public enum BodyTypes { None, UpperBody, LowerBody, FullBody, Shoes, Overwear, Hair }
 

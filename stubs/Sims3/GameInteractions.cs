@@ -62,12 +62,10 @@ namespace Sims3.Gameplay.Core
     public partial class VisitCommunityLot : InteractionInstance
     {
         public static readonly InteractionDefinition Singleton = new Definition();
-        /// <summary>Set when the visit takes the sim to its work on that lot.</summary>
-        public bool mTakingSimToWork;
 
         private sealed class Definition : InteractionDefinition<Sim, Lot, VisitCommunityLot> { }
 
-        public void SetTakingSimToWork() { mTakingSimToWork = true; }
+        public void SetTakingSimToWork() { }
 
         public override bool Run()
         {

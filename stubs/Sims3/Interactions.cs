@@ -134,8 +134,7 @@ namespace Sims3.Gameplay.Interactions
     }
 
     /// <summary>
-    /// One thing a sim does. The plain engine parts (state machine, animation, stages, commodities)
-    /// only record what was asked of them.
+    /// One thing a sim does. The plain engine parts (state machine, animation, stages) do nothing.
     /// </summary>
     public abstract partial class InteractionInstance
     {
@@ -158,20 +157,9 @@ namespace Sims3.Gameplay.Interactions
         public bool MustRun;
         public bool Hidden;
         public bool Cancelled { get; internal set; }
-        /// <summary>The reason the queue gave when it cancelled this interaction.</summary>
-        public ExitReason CancelReason { get; internal set; }
 
         public StateMachineClient mCurrentStateMachine;
-        public string mStateMachineName;
-        public string mCurrentState;
-        public readonly List<string> mAnimatedStates = new List<string>();
-        public readonly Dictionary<string, IGameObject> mStateMachineActors = new Dictionary<string, IGameObject>();
-        public readonly Dictionary<string, object> mStateMachineParameters = new Dictionary<string, object>();
-        public List<Stage> mStages = new List<Stage>();
-        public bool mStagesStarted;
         public bool mCommodityUpdatesBegun;
-        public bool mCommodityUpdatesSucceeded;
-        public int mLoopUpdates;
 
         public bool StandardEntryCalled { get; private set; }
         public bool StandardExitCalled { get; private set; }
@@ -237,24 +225,22 @@ namespace Sims3.Gameplay.Interactions
         }
 
         public void BeginCommodityUpdates() { mCommodityUpdatesBegun = true; }
-        public void EndCommodityUpdates(bool succeeded) { mCommodityUpdatesBegun = false; mCommodityUpdatesSucceeded = succeeded; }
+        public void EndCommodityUpdates(bool succeeded) { mCommodityUpdatesBegun = false; }
 
-        public void SetStages(ICollection<Stage> stages) { mStages = stages == null ? new List<Stage>() : new List<Stage>(stages); }
-        public void StartStages() { mStagesStarted = true; }
+        public void SetStages(ICollection<Stage> stages) { }
+        public void StartStages() { }
 
         public void EnterStateMachine(string stateMachineName, string entryState, string actorName)
         {
             mCurrentStateMachine = new StateMachineClient();
-            mStateMachineName = stateMachineName;
-            mCurrentState = entryState;
             SetActor(actorName, mInstanceActor);
         }
-        public void SetActor(string name, IGameObject actor) { mStateMachineActors[name] = actor; }
-        public void SetParameter(string name, bool value) { mStateMachineParameters[name] = value; }
-        public void AnimateSim(string state) { mCurrentState = state; mAnimatedStates.Add(state); }
+        public void SetActor(string name, IGameObject actor) { }
+        public void SetParameter(string name, bool value) { }
+        public void AnimateSim(string state) { }
 
         /// <summary>One update of a running interaction.</summary>
-        public void UpdateLoop() { mLoopUpdates++; }
+        public void UpdateLoop() { }
 
         /// <summary>
         /// Calls the loop function until the actor gets one of the given exit reasons or the
@@ -350,7 +336,6 @@ namespace Sims3.Gameplay.Interactions
             if (userCanceled && !interaction.CancellableByPlayer) return false;
             ExitReason reason = userCanceled ? ExitReason.UserCanceled : ExitReason.CanceledByScript;
             interaction.Cancelled = true;
-            interaction.CancelReason = reason;
             if (running) { if (mSim != null) mSim.AddExitReason(reason); }
             else mInteractionList.Remove(interaction);
             OnQueueChanged();

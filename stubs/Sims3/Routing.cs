@@ -1,5 +1,5 @@
 // Stand-in for The Sims 3 script API: plain code written from the mod's callers, not the game's.
-// Routing, jigs and animation state machines as plain data: a route is a straight line cut into
+// Routing as plain data, with jigs and animation state machines that do nothing: a route is a straight line cut into
 // short segments, following it moves the sim (or the car it drives) to each segment end in turn.
 using System;
 using System.Collections.Generic;
@@ -55,7 +55,6 @@ namespace Sims3.SimIFace
     public partial struct PathData
     {
         public PathType PathType;
-        public Vector3 EndPoint;
     }
 
     /// <summary>A place a route may end at. The route ends at the point nearest to its start.</summary>
@@ -229,7 +228,6 @@ namespace Sims3.SimIFace
         {
             PathData data = new PathData();
             data.PathType = mPathType;
-            data.EndPoint = mPoints.Count > 0 ? mPoints[mPoints.Count - 1] : Vector3.Zero;
             return data;
         }
 
@@ -319,15 +317,11 @@ namespace Sims3.SimIFace
         public static void SetCarAcceleration(ObjectGuid car, float acceleration) { sCarAccelerations[car] = acceleration; }
     }
 
-    /// <summary>An animation state machine kept as data: its actors, the state of each, its parameters.</summary>
+    /// <summary>An animation state machine: its name and owner; its calls do nothing.</summary>
     public partial class StateMachineClient
     {
         public string Name;
         public IGameObject Owner;
-        private readonly Dictionary<string, IGameObject> mActors = new Dictionary<string, IGameObject>();
-        private readonly Dictionary<string, string> mStates = new Dictionary<string, string>();
-        private readonly Dictionary<string, bool> mParameters = new Dictionary<string, bool>();
-        private bool mDisposed;
 
         public StateMachineClient() { }
 
@@ -340,16 +334,13 @@ namespace Sims3.SimIFace
             return client;
         }
 
-        public void SetActor(string actorName, IGameObject actor) { mActors[actorName] = actor; }
-        public void EnterState(string actorName, string state) { mStates[actorName] = state; }
-        public void RequestState(bool waitForState, string actorName, string state) { if (!mDisposed) mStates[actorName] = state; }
-        public void SetParameter(string name, bool value) { mParameters[name] = value; }
+        public void SetActor(string actorName, IGameObject actor) { }
+        public void EnterState(string actorName, string state) { }
+        public void RequestState(bool waitForState, string actorName, string state) { }
+        public void SetParameter(string name, bool value) { }
 
         public void Dispose()
         {
-            mDisposed = true;
-            mActors.Clear();
-            mStates.Clear();
         }
     }
 
@@ -468,7 +459,6 @@ namespace Sims3.Gameplay.Actors
         public const uint kBoardingSeconds = 45;
         private Vehicle mReservedVehicle;
         private Vehicle mPreferredVehicle;
-        internal string mLastSoloAnimation;
 
         public SimRoutingComponent SimRoutingComponent { get { return RoutingComponent as SimRoutingComponent; } }
 
@@ -482,7 +472,7 @@ namespace Sims3.Gameplay.Actors
             if (vehicle != null) mPreferredVehicle = vehicle;
         }
 
-        public void PlaySoloAnimation(string clip, bool yieldUntilDone) { mLastSoloAnimation = clip; }
+        public void PlaySoloAnimation(string clip, bool yieldUntilDone) { }
 
         public Route CreateRoute() { return new Route(this); }
 
@@ -597,21 +587,14 @@ namespace Sims3.Gameplay.Core
     /// <summary>A one-person jig: a spot with footprints that one sim routes to and uses.</summary>
     public partial class SocialJigOnePerson : Sims3.Gameplay.Abstracts.GameObject
     {
-        private readonly HashSet<string> mEnabledFootprints = new HashSet<string>();
-        private readonly List<Sim> mParticipants = new List<Sim>();
-        internal bool mInWorld;
-
-        public void EnableFootprint(string footprint) { mEnabledFootprints.Add(footprint); }
-        public void DisableFootprint(string footprint) { mEnabledFootprints.Remove(footprint); }
+        public void EnableFootprint(string footprint) { }
+        public void DisableFootprint(string footprint) { }
 
         public void RegisterParticipants(Sim first, Sim second)
         {
-            mParticipants.Clear();
-            if (first != null) mParticipants.Add(first);
-            if (second != null) mParticipants.Add(second);
         }
 
-        public void AddToWorld() { mInWorld = true; }
+        public void AddToWorld() { }
         public Slot[] GetRoutingSlots() { return new Slot[] { Slot.RoutingSlot_0 }; }
     }
 }

@@ -26,8 +26,6 @@ namespace Sims3.SimIFace
         /// <summary>Told of each error that ends a script task's work, as the game's script error log is.</summary>
         public static Action<string, Exception> OnScriptError;
 
-        public static bool InScriptTask { get { return tCurrent != null; } }
-
         /// <summary>Starts a script task; it first runs when the host next lets time move.</summary>
         public static void StartTask(string name, object key, Action body)
         {

@@ -63,10 +63,5 @@ namespace Sims3.SimIFace
 }
 namespace Sims3.SimIFace
 {
-    public static partial class Simulator { }
-}
-namespace Sims3.SimIFace
-{
-    public enum ProductVersion : uint { BaseGame = 0 }
-    public static partial class World { }
+    public enum ProductVersion : uint { }
 }

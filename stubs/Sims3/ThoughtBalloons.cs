@@ -3,9 +3,9 @@ using System;
 
 namespace Sims3.Gameplay.ThoughtBalloons
 {
-    public enum ThoughtBalloonTypes { kThoughtBalloon, kSpeechBalloon }
-    public enum ThoughtBalloonDuration { Short, Medium, Long }
-    public enum ThoughtBalloonAxis { kNeutral, kLike, kDislike }
+    public enum ThoughtBalloonTypes { kSpeechBalloon }
+    public enum ThoughtBalloonDuration { Short, Medium }
+    public enum ThoughtBalloonAxis { kDislike }
     public partial class ThoughtBalloonManager
     {
         public partial class BalloonData
@@ -17,12 +17,10 @@ namespace Sims3.Gameplay.ThoughtBalloons
             public BalloonData(string icon) { Icon = icon; }
         }
         public readonly Sims3.Gameplay.Actors.Sim Owner;
-        public BalloonData LastShown;
         public ThoughtBalloonManager(Sims3.Gameplay.Actors.Sim owner) { Owner = owner; }
         /// <summary>The balloon shows over the sim: a plain line on the output.</summary>
         public void ShowBalloon(BalloonData data)
         {
-            LastShown = data;
             Console.WriteLine("BALLOON: " + (Owner == null ? "" : Owner.FullName) + ": " + data.Icon);
         }
     }

@@ -56,7 +56,6 @@ namespace Sims3.UI
         public uint ID { get; set; }
         public string Caption { get; set; }
         public WindowBase Parent { get; private set; }
-        public uint ChildCount { get { return (uint)mChildren.Count; } }
 
         public void AddChild(WindowBase child)
         {
@@ -110,17 +109,6 @@ namespace Sims3.UI
     public partial class SceneMgrWindow : WindowBase
     {
         public event ScenePickHandler GameMouseMove;
-
-        /// <summary>The pointer moved over the object (0 = over nothing); handlers run in order until one returns true.</summary>
-        public bool MouseMoveOver(ulong objectId)
-        {
-            ScenePickHandler handlers = GameMouseMove;
-            if (handlers == null) return false;
-            ScenePickArgs args = new ScenePickArgs(objectId);
-            foreach (ScenePickHandler handler in handlers.GetInvocationList())
-                if (handler(this, ref args)) return true;
-            return false;
-        }
     }
 
     public partial struct GameObjectHit
@@ -249,23 +237,6 @@ namespace Sims3.UI
 
         /// <summary>The tooltip window while a tooltip shows, else null.</summary>
         public WindowBase TooltipWindow { get { return mWindow; } }
-
-        public void ShowTooltip(string text)
-        {
-            if (mWindow == null)
-            {
-                mWindow = new WindowBase();
-                UIManager.GetUITopWindow().AddChild(mWindow);
-            }
-            mWindow.Caption = text;
-        }
-
-        public void HideTooltip()
-        {
-            if (mWindow == null) return;
-            UIManager.GetUITopWindow().RemoveChild(mWindow);
-            mWindow = null;
-        }
     }
 
     public partial class StyledNotification
@@ -275,8 +246,7 @@ namespace Sims3.UI
         public partial class Format
         {
             public string Text;
-            public NotificationStyle Style;
-            public Format(string text, NotificationStyle style) { Text = text; Style = style; }
+            public Format(string text, NotificationStyle style) { Text = text; }
         }
 
         public static void Show(Format format)
@@ -469,7 +439,7 @@ namespace Sims3.UI
 }
 namespace Sims3.Gameplay.Core
 {
-    /// <summary>The selection marker: the sim the player controls, set by the host.</summary>
+    /// <summary>The selection marker: the sim the player controls. Nothing here or in the host sets it, so the mod reads null.</summary>
     public partial class PlumbBob
     {
         public static Sims3.Gameplay.Actors.Sim SelectedActor { get; set; }

@@ -13,13 +13,10 @@ namespace Sims3.Gameplay.Utilities
     public enum TimeUnit { Seconds, Minutes, Hours, Days, Weeks }
     public enum AlarmType { NeverPersisted, AlwaysPersisted, DeleteOnReset }
     public partial class AlarmManager { public static AlarmManager Global = new AlarmManager(); }
-    public static partial class SimClock { }
 }
 namespace Sims3.Gameplay.EventSystem
 {
     public enum ListenerAction { Keep, Remove }
-    public partial class Event { }
-    public partial class EventListener { }
 }
 namespace Sims3.Gameplay.Utilities
 {

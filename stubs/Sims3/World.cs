@@ -292,7 +292,7 @@ namespace Sims3.Gameplay.Actors
 
 namespace Sims3.Gameplay.Skills
 {
-    public enum SkillNames { None, Handiness, Mechanic }
+    public enum SkillNames { None, Mechanic }
 }
 
 namespace Sims3.Gameplay.CAS
@@ -334,7 +334,6 @@ namespace Sims3.Gameplay.Core
     public partial class Household
     {
         public static Household ActiveHousehold;
-        public static readonly List<Household> sHouseholds = new List<Household>();
         private static ulong sNextHouseholdId = 1;
 
         public ulong HouseholdId;
@@ -346,7 +345,7 @@ namespace Sims3.Gameplay.Core
         private int mFunds;
         public event FamilyFundsChangedHandler FamilyFundsChanged;
 
-        public Household() { HouseholdId = sNextHouseholdId++; SharedFamilyInventory = new SharedFamilyInventory(); sHouseholds.Add(this); }
+        public Household() { HouseholdId = sNextHouseholdId++; SharedFamilyInventory = new SharedFamilyInventory(); }
 
         public static Lot ActiveHouseholdLot { get { return ActiveHousehold == null ? null : ActiveHousehold.LotHome; } }
 
@@ -390,7 +389,6 @@ namespace Sims3.Gameplay.Core
         public Lot() { LotId = sNextLotId++; sLots.Add(this); sAllObjects.Remove(this); }
 
         public bool IsCommunityLot { get { return LotType == LotType.Commercial; } }
-        public bool IsResidentialLot { get { return LotType == LotType.Residential; } }
 
         public bool Contains(Vector3 point)
         {
@@ -585,8 +583,6 @@ namespace Sims3.Gameplay.Utilities
         }
 
         public void RemoveAlarm(AlarmHandle handle) { mAlarms.RemoveAll(a => a.Id == handle.Id); }
-
-        public bool AlarmExists(AlarmHandle handle) { return mAlarms.Exists(a => a.Id == handle.Id); }
 
         /// <summary>The tick of the next alarm due, or long.MaxValue when none waits.</summary>
         public long NextDue()

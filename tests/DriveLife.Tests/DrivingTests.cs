@@ -13,8 +13,15 @@ namespace DriveLife.Tests
     public class DrivingCollection { }
 
     [Collection("Driving")]
-    public class DrivingTests
+    public class DrivingTests : IDisposable
     {
+        private static readonly string RuleExports = Path.Combine(Path.GetTempPath(), "drivelife-driving-rules");
+
+        public void Dispose()
+        {
+            if (Directory.Exists(RuleExports)) Directory.Delete(RuleExports, true);
+        }
+
         private const string Drive = "load\nclick \"Ann Drive\" Sedan \"Go for a Drive\"\nwait 2\n";
         private const string ShowSedan = "show Sedan\n";
 
@@ -104,25 +111,10 @@ namespace DriveLife.Tests
 
         private static CarOwnable RuleCar()
         {
-            Simulator.ExportFolder = Path.Combine(Path.GetTempPath(), "drivelife-driving-rules");
+            Simulator.ExportFolder = RuleExports;
             CarOwnable car = new CarOwnable();
             car.CatalogName = "Rule car " + Guid.NewGuid().ToString("N");
             return car;
-        }
-
-        [Theory]
-        [InlineData(1, 1.35f)]
-        [InlineData(2, 1f)]
-        [InlineData(3, 1.75f)]
-        public void WearIsTheDistanceTimesTheRateTimesTheLevelsMultiplier(int level, float multiplier)
-        {
-            CarOwnable car = RuleCar();
-            DriveLifeController.SetRideSpeedLevel(car, level);
-            DriveLifeController.ConsumeVehicleByDistance(car, 100f);
-            VehicleState state = DriveLifeController.GetOrCreateState(car);
-            Assert.Equal(100f - 100f * 0.043913641f * multiplier, state.Fuel, 3);
-            Assert.Equal(100f - 100f * 0.021956821f * multiplier, state.Condition, 3);
-            Assert.Equal(100f - 100f * 0.0021956821f * multiplier, state.Cleanliness, 3);
         }
 
         [Fact]

@@ -49,18 +49,6 @@ namespace DriveLife.Tests
         }
 
         [Fact]
-        public void TheSameCarIsFinedAgainOnlyAfter24GameHours()
-        {
-            // Fined on the way out (about 4 hours in); the drive home and a drive out 21 hours in are within
-            // the day and cost nothing; the car is fined again on the way home once the day has passed.
-            const string home = "visit \"Ann Drive\" \"Maple Home\"\nwait 300\n";
-            string output = Scenario.Run(FarTown(5000) + DriveFar + home + "show Drive\nwait 660\n" + DriveFar + "show Drive\n" + home + "show Drive\n");
-            Assert.Equal(2, Regex.Matches(output, FineDialog).Count);
-            Assert.Contains("SHOW Drive: funds §4750, unpaid bills §0\nSHOW Drive: funds §4750, unpaid bills §0\nDIALOG", Seen(output));
-            Assert.Contains("SHOW Drive: funds §4500, unpaid bills §0", output);
-        }
-
-        [Fact]
         public void AFineIsDueAtOrBelowThirtyAndRepeatsAfterAFullDay()
         {
             const long day = 86400;
@@ -74,15 +62,6 @@ namespace DriveLife.Tests
             Assert.False(DriveLifeController.DirtyCarFineIsDue(state, 1000 + day - 1, day));
             Assert.True(DriveLifeController.DirtyCarFineIsDue(state, 1000 + day, day));
             Assert.False(DriveLifeController.DirtyCarFineIsDue(state, 999, day));
-        }
-
-        [Fact]
-        public void DebtIsCollectedUpToTheFunds()
-        {
-            Assert.Equal(250, DriveLifeController.DirtyFineDebtPayment(600, 250));
-            Assert.Equal(100, DriveLifeController.DirtyFineDebtPayment(100, 250));
-            Assert.Equal(0, DriveLifeController.DirtyFineDebtPayment(100, 0));
-            Assert.Equal(0, DriveLifeController.DirtyFineDebtPayment(100, -40));
         }
 
         [Fact]

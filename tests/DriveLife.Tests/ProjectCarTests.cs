@@ -22,14 +22,6 @@ namespace DriveLife.Tests
         private const int kStep = 5;
 
 
-        private static string[] Menus(string output, string actorToTarget)
-        {
-            MatchCollection found = Regex.Matches(Lf(output), "MENU " + Regex.Escape(actorToTarget) + ":\n((?:  .*\n)*)");
-            string[] menus = new string[found.Count];
-            for (int i = 0; i < found.Count; i++) menus[i] = found[i].Groups[1].Value;
-            return menus;
-        }
-
         private static List<string> Looks(string output, string lot)
         {
             List<string> looks = new List<string>();

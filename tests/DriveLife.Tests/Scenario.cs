@@ -23,6 +23,7 @@ namespace DriveLife.Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(120000), "the scenario did not finish");
+                Directory.Delete(folder, true);
                 Assert.DoesNotContain("SCRIPT ERROR", output);
                 return output;
             }
@@ -35,6 +36,15 @@ namespace DriveLife.Tests
         }
 
         public static string Lf(string output) { return output.Replace("\r", ""); }
+
+        /// <summary>The items of each menu the actor opened on the target, in order.</summary>
+        public static string[] Menus(string output, string actorToTarget)
+        {
+            MatchCollection found = Regex.Matches(Seen(output), "MENU " + Regex.Escape(actorToTarget) + ":\n((?:  .*\n)*)");
+            string[] menus = new string[found.Count];
+            for (int i = 0; i < found.Count; i++) menus[i] = found[i].Groups[1].Value;
+            return menus;
+        }
 
         public const string Found = "click \"Ann Drive\" \"Plaza PC\" \"Found an Auto Center on This Lot\"\n";
         public const string Status = "click \"Ann Drive\" \"Plaza PC\" \"Auto Center Status\"\n";

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Xunit;
 
 using static DriveLife.Tests.Scenario;
@@ -30,15 +29,6 @@ namespace DriveLife.Tests
         private static string Trip(string service) { return "click \"Ann Drive\" Sedan \"" + service + "\"\nwait 75\n"; }
 
         private static string Pay(string at, string service) { return "click \"Ann Drive\" \"" + at + "\" \"" + service + "\"\nwait 10\n"; }
-
-        /// <summary>The items of each menu the actor opened on the target, in order.</summary>
-        private static string[] Menus(string output, string actorToTarget)
-        {
-            MatchCollection found = Regex.Matches(Seen(output), "MENU " + Regex.Escape(actorToTarget) + ":\n((?:  .*\n)*)");
-            string[] menus = new string[found.Count];
-            for (int i = 0; i < found.Count; i++) menus[i] = found[i].Groups[1].Value;
-            return menus;
-        }
 
         [Fact]
         public void EachTripParksTheCarOnTheSpaceOfItsRoleAndTheCustomerStays()

@@ -17,15 +17,6 @@ namespace DriveLife.Tests
             "household Other 3000\nsim \"Cal Other\" Other \"Oak Plaza\" male\nload\n";
 
 
-        /// <summary>The items of each menu the actor opened on the target, in order.</summary>
-        private static string[] Menus(string output, string actorToTarget)
-        {
-            MatchCollection found = Regex.Matches(Lf(output), "MENU " + Regex.Escape(actorToTarget) + ":\n((?:  .*\n)*)");
-            string[] menus = new string[found.Count];
-            for (int i = 0; i < found.Count; i++) menus[i] = found[i].Groups[1].Value;
-            return menus;
-        }
-
         /// <summary>The blueprint tag in the output's last lot description, decoded.</summary>
         private static string Blueprint(string output)
         {
