@@ -88,7 +88,7 @@ namespace Sims3.Gameplay.Objects.Electronics
 
             private sealed class Definition : InteractionDefinition<Sim, Computer, BrowseWeb> { }
 
-            public override bool Run() { return Target != null && Target.UseComputerFor(this, "BrowseWeb"); }
+            public override bool Run() { return Target != null && Target.UseComputerFor(this); }
         }
 
         /// <summary>The sim sits at the computer and uses it.</summary>
@@ -98,21 +98,20 @@ namespace Sims3.Gameplay.Objects.Electronics
 
             private sealed class Definition : InteractionDefinition<Sim, Computer, UseComputer> { }
 
-            public override bool Run() { return Target != null && Target.UseComputerFor(this, "UseComputer"); }
+            public override bool Run() { return Target != null && Target.UseComputerFor(this); }
         }
 
         /// <summary>
         /// Moves the sim to the computer and takes it for the interaction; the sim keeps at the activity
         /// until it is cancelled or something user-directed is queued after it, then leaves.
         /// </summary>
-        private bool UseComputerFor(Interaction<Sim, Computer> interaction, string activity)
+        private bool UseComputerFor(Interaction<Sim, Computer> interaction)
         {
             Sim actor = interaction.Actor;
             if (actor == null || HasBeenDestroyed) return false;
             actor.SetPosition(Position);
             interaction.StandardEntry();
             interaction.BeginCommodityUpdates();
-            interaction.AnimateSim(activity);
             bool succeeded = interaction.DoLoop(ExitReason.Canceled | ExitReason.UserDirectedNext, null, interaction.mCurrentStateMachine);
             interaction.EndCommodityUpdates(succeeded);
             interaction.StandardExit();
@@ -162,8 +161,6 @@ namespace Sims3.Store.Objects
         /// <summary>Engine or body work: the sim works on the car until it is complete or the work is cancelled.</summary>
         public abstract class WorkOnCar : Interaction<Sim, FixerCar>
         {
-            protected abstract string JobName { get; }
-
             public void WorkOnCarLoop(StateMachineClient smc, InteractionInstance.LoopData loopData)
             {
                 Target.mPercentComplete = Math.Min(1f, Target.mPercentComplete + kProgressPerLoop);
@@ -176,14 +173,10 @@ namespace Sims3.Store.Objects
                 Actor.SetPosition(Target.Position);
                 StandardEntry();
                 BeginCommodityUpdates();
-                SetStages(Target.CreateStages(this));
-                StartStages();
                 EnterStateMachine("fixercar_store", "EnterSim", "x");
-                AnimateSim(JobName);
                 Target.mIsCarAnimationPlaying = true;
                 bool succeeded = DoLoop(ExitReason.Canceled | ExitReason.CustomObjectInteractionCompleted, WorkOnCarLoop, mCurrentStateMachine);
                 Target.mIsCarAnimationPlaying = false;
-                AnimateSim("ExitSim");
                 EndCommodityUpdates(succeeded);
                 StandardExit();
                 Target.ReplaceBadCarWithFixedCarIfComplete(this);
@@ -194,7 +187,6 @@ namespace Sims3.Store.Objects
         public class WorkOnEngine : WorkOnCar
         {
             public static readonly InteractionDefinition Singleton = new Definition();
-            protected override string JobName { get { return "WorkOnEngine"; } }
 
             private sealed class Definition : InteractionDefinition<Sim, FixerCar, WorkOnEngine>
             {
@@ -205,7 +197,6 @@ namespace Sims3.Store.Objects
         public class WorkOnBody : WorkOnCar
         {
             public static readonly InteractionDefinition Singleton = new Definition();
-            protected override string JobName { get { return "WorkOnBody"; } }
 
             private sealed class Definition : InteractionDefinition<Sim, FixerCar, WorkOnBody>
             {
@@ -227,7 +218,6 @@ namespace Sims3.Store.Objects
             {
                 if (Actor == null || Target == null || Target.HasBeenDestroyed) return false;
                 StandardEntry();
-                AnimateSim("RevEngine");
                 StandardExit();
                 return true;
             }
@@ -255,7 +245,6 @@ namespace Sims3.Store.Objects
                 if (Actor == null || Target == null || Target.HasBeenDestroyed) return false;
                 Actor.SetPosition(Target.Position);
                 StandardEntry();
-                AnimateSim("WaxCar");
                 Target.mWaxed = true;
                 StandardExit();
                 return true;

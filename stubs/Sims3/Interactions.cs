@@ -233,7 +233,6 @@ namespace Sims3.Gameplay.Interactions
         public void EnterStateMachine(string stateMachineName, string entryState, string actorName)
         {
             mCurrentStateMachine = new StateMachineClient();
-            SetActor(actorName, mInstanceActor);
         }
         public void SetActor(string name, IGameObject actor) { }
         public void SetParameter(string name, bool value) { }
@@ -255,7 +254,6 @@ namespace Sims3.Gameplay.Interactions
             while (!Cancelled && !actor.HasExitReason(exitReasons))
             {
                 if (func != null) func(smc, loopData);
-                UpdateLoop();
                 Simulator.Sleep((uint)kLoopStepSeconds);
                 loopData.mLifeTime += kLoopStepSeconds;
             }
