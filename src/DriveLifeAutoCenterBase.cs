@@ -538,6 +538,7 @@ namespace VelvaLia.DriveLife {
                     // AddNext places the visit ahead of the actor's other queued interactions.
                     if (!actor.InteractionQueue.AddNext(nativeVisit)) {
                         DriveLifeController.RideLog("SERVICE NATIVE VISIT queue failed role=" + ServiceParkingRole);
+                        actor.SetReservedVehicle(null);
                         return false;
                     }
                 }
@@ -546,6 +547,7 @@ namespace VelvaLia.DriveLife {
                 if (!nativeArrival.Start()) {
                     if (nativeVisit != null && actor.InteractionQueue != null) {
                         actor.InteractionQueue.CancelInteraction(nativeVisit, false);
+                        actor.SetReservedVehicle(null);
                     }
                     return false;
                 }
@@ -1179,6 +1181,7 @@ namespace VelvaLia.DriveLife {
                 mDone = true;
                 RestoreServiceTripSpeed();
                 DriveLifeAutoCenterBase.Release(mReservation);
+                if (mActor != null && object.ReferenceEquals(mActor.GetReservedVehicle(), mCar)) { mActor.SetReservedVehicle(null); }
                 DriveLifeController.RideLog("SERVICE NATIVE FAIL role=" + mRole + " reason=" + reason + " car=" + (mCar == null ? "none" : mCar.ObjectId.ToString()));
                 DriveLifeAutoCenterBase.ParkingMessage(DriveText.L("не удалось завершить поездку на «", "could not complete the trip to «") + mService + DriveText.L("»; автомобиль не переносился принудительно.", "»; the car has not been forcibly moved."), false);
             }

@@ -562,9 +562,11 @@ namespace VelvaLia.DriveLife
                     {
                         ulong id = tracked[i];
                         if (id == masterId || id == mechanicId) { continue; }
-                        ReleaseAutoCenterUniform(FindAutoCenterDescription(id));
-                        sAutoCenterUniformMemo.Remove(id);
-                        sAutoCenterUniformVisit.Remove(id);
+                        SimDescription released = FindAutoCenterDescription(id);
+                        ReleaseAutoCenterUniform(released);
+                        // Release keeps the memo of a sim still in the uniform for a later try;
+                        // only a description that is gone has its entries dropped here.
+                        if (released == null) { sAutoCenterUniformMemo.Remove(id); sAutoCenterUniformVisit.Remove(id); }
                     }
                 }
                 // The full-world sweep runs at most once every 10 sim minutes, and immediately

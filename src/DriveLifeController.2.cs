@@ -208,6 +208,16 @@ namespace VelvaLia.DriveLife
                         continue;
                     }
 
+                    // As in the identity pass, a state whose id still resolves to another live car
+                    // belongs to that car.
+                    CarOwnable liveOwner = null;
+                    try { liveOwner = GameObject.GetObject<CarOwnable>(candidate.VehicleId); }
+                    catch { }
+                    if (liveOwner != null && !object.ReferenceEquals(liveOwner, candidates[0]))
+                    {
+                        continue;
+                    }
+
                     bool hasModernIdentity = !string.IsNullOrEmpty(candidate.CatalogIdentity) ||
                         !string.IsNullOrEmpty(candidate.TypeIdentity) ||
                         candidate.PreferredOwnerSimDescriptionId != 0;

@@ -544,6 +544,13 @@ namespace VelvaLia.DriveLife
                         store.Add(pair);
 
                     removed.Add(pair);
+                }
+
+                // Labels come from every saved pair, so a refresh after the stock items are gone
+                // puts the same placeholders back.
+                foreach (InteractionObjectPair pair in store)
+                {
+                    string displayName = TryGetInteractionDisplayName(pair, car);
 
                     // The display name is used as the placeholder label only in Russian, where a
                     // localized name was found; otherwise a fixed label is chosen from the type
@@ -571,8 +578,8 @@ namespace VelvaLia.DriveLife
                 RemovePairFromCar(car, removed[i]);
 
             // Old placeholders are cleared before new ones are added, so repeated refreshes do not
-            // pile up blocked entries; a refresh that found no stock items left keeps them.
-            if (labels.Count > 0 || serviceInProgress) RemoveCriticalTravelShadows(car);
+            // pile up blocked entries.
+            RemoveCriticalTravelShadows(car);
 
             // During a running auto-center service the stock travel options are hidden with no
             // placeholder entries at all.

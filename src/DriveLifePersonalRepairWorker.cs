@@ -251,18 +251,13 @@ namespace VelvaLia.DriveLife
 
         /// <summary>
         /// Moves the mechanic directly, without routing, to 0.02 to the side and 2.12 forward of
-        /// the car's origin, facing across it. The previous position and facing come back through
-        /// the out parameters for the return.
+        /// the car's origin, facing across it. The open-floor position and facing that the caller
+        /// saved before any jig route are where he goes back to.
         /// </summary>
-        private static bool PlaceMechanicUnderBody(Sim mechanic, CarOwnable car, out Vector3 safePosition, out Vector3 safeForward)
+        private static bool PlaceMechanicUnderBody(Sim mechanic, CarOwnable car, Vector3 safePosition, Vector3 safeForward)
         {
-            safePosition = new Vector3(0f, 0f, 0f);
-            safeForward = new Vector3(1f, 0f, 0f);
-            // The move is refused across lots. In that case the outs keep the origin and +X
-            // defaults, and the caller must not use them.
+            // The move is refused across lots.
             if (mechanic == null || mechanic.HasBeenDestroyed || car == null || car.HasBeenDestroyed || mechanic.LotCurrent != car.LotCurrent) return false;
-            safePosition = mechanic.Position;
-            safeForward = mechanic.ForwardVector;
             try
             {
                 Vector3 forward = NormalizeFlat(car.ForwardVector, new Vector3(1f, 0f, 0f));
@@ -347,7 +342,7 @@ namespace VelvaLia.DriveLife
                 DriveLifeController.LogAutoCenterPersonalRepair("ARRIVED car=" + Target.ObjectId + " distance=" + distance.ToString("0.00", CultureInfo.InvariantCulture));
                 // Work only begins after arrival, so a failed route never starts the repair.
                 if (!DriveLifeController.BeginAutoCenterPersonalRepairWork(Target)) return false;
-                while (Actor != null && !Actor.HasBeenDestroyed && Target != null && !Target.HasBeenDestroyed && DriveLifeController.IsAutoCenterPersonalRepairActive(Target))
+                while (!Cancelled && Actor != null && !Actor.HasBeenDestroyed && Target != null && !Target.HasBeenDestroyed && DriveLifeController.IsAutoCenterPersonalRepairActive(Target))
                 {
                     int phase = DriveLifeController.GetAutoCenterPersonalRepairStage(Target);
                     if (phase == 0) break;
@@ -379,6 +374,10 @@ namespace VelvaLia.DriveLife
                         DriveLifeController.LogAutoCenterPersonalRepair("PHASE=" + phase + " car=" + Target.ObjectId);
                         if (phase == 2)
                         {
+                            // The open-floor spot is saved before the jig route takes him under
+                            // the body, so the return puts him back there.
+                            safePosition = Actor.Position;
+                            safeForward = Actor.ForwardVector;
                             jig = RouteMechanicUnderCar(Actor, Target);
                             // Without a jig, phase 2 still runs; the mechanic plays the visual
                             // where he stands.
@@ -387,7 +386,7 @@ namespace VelvaLia.DriveLife
                         smc = StartRepairVisual(Actor, phase);
                         // He is moved under the body only when the visual started, so he is never
                         // left under the car standing idle.
-                        if (phase == 2 && smc != null) movedUnderCar = PlaceMechanicUnderBody(Actor, Target, out safePosition, out safeForward);
+                        if (phase == 2 && smc != null) movedUnderCar = PlaceMechanicUnderBody(Actor, Target, safePosition, safeForward);
                         // If the body-work clip is missing, phase 1 falls back to solo spray
                         // clips. These are restarted in a loop each tick and need a stop clip at
                         // the end.

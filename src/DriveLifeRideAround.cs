@@ -398,15 +398,15 @@ namespace VelvaLia.DriveLife
         DriveLifeController.WheelLog("RIDE reset " + ex);
         DriveLifeController.RideLog("EA RESET " + ex.Message);
         // On a reset, a sim that already got home and out of the driver seat only gets the parking
-        // cleanup. A sim still driving with fuel gets a deferred go-home before the reset
+        // cleanup. A sim still driving with fuel gets a deferred go-home. Either way the reset
         // continues.
         if (driver || mRideDriverEntered || ReferenceEquals(car.Driver, actor))
         {
           if (mReturnHomeRequested && !ReferenceEquals(car.Driver, actor) && HasReachedRideHome(actor, ResolveRideHomeLot(actor)))
           {
-            DriveLifeController.RideLog("EA RESET actual home arrival -> complete interaction; parking cleanup only");
+            DriveLifeController.RideLog("EA RESET actual home arrival -> parking cleanup only");
             try { StartHomeArrivalMonitor(actor, car); } catch { }
-            return true;
+            throw;
           }
         }
         if (driver || mRideDriverEntered || ReferenceEquals(car.Driver, actor))

@@ -444,9 +444,10 @@ namespace VelvaLia.DriveLife
                 }
 
                 // The worker stays on the car for as long as the paint job is active. The loop
-                // ends when the job ends or when either sim or car is destroyed; those checks are
-                // made again on every pass.
-                while (Actor != null
+                // ends when the job ends, when the interaction is cancelled or when either sim or
+                // car is destroyed; those checks are made again on every pass.
+                while (!Cancelled
+                    && Actor != null
                     && !Actor.HasBeenDestroyed
                     && Target != null
                     && !Target.HasBeenDestroyed
@@ -464,8 +465,8 @@ namespace VelvaLia.DriveLife
                     Simulator.Sleep(30);
                 }
 
-                // The loop returns true even when it ended because the actor or car was destroyed,
-                // not only when the paint job finished.
+                // The loop returns true even when it ended because the interaction was cancelled or
+                // the actor or car was destroyed, not only when the paint job finished.
                 return true;
             }
             catch (ResetException)

@@ -125,6 +125,11 @@ namespace DriveLife.Tests
             Assert.Contains("SHOW Jets: Jets (running)\nSHOW Sedan: Owner: Ann Drive Fuel: 100% Condition: 56% Cleanliness: 100%", output);
             Assert.Contains("Cleanliness: 100% Colour: 0.50,0.50,0.52,1.000\nSHOW Jets: Jets (off)", output);
             Assert.Contains("  Go for a Drive\n", Menus(output, "Ann Drive -> Sedan")[1]);
+            // A car that reached the far center at its fuel reserve keeps its greyed travel items after the wash.
+            string reserve = Scenario.Run(Center().Replace("\"Oak Plaza\" 2000 0", "\"Oak Plaza\" 2280 0") +
+                "click \"Ann Drive\" Sedan \"Wash Car\"\nwait 120\n" + Pay("Jets", "Pay for Car Wash") + "wait 190\nmenu \"Ann Drive\" Sedan\n");
+            string[] afterWash = Menus(reserve, "Ann Drive -> Sedan");
+            Assert.Contains("  (greyed) Visit Community Lot -- Only 2% emergency fuel remains.", afterWash[afterWash.Length - 1]);
         }
 
         [Fact]
@@ -132,22 +137,25 @@ namespace DriveLife.Tests
         {
             string output = Seen(Scenario.Run(Center(10000, "Oak Plaza", false) + Trip("Repair Car") + Pay("Fay Other", "Pay for Repairs") +
                 "answer 4\n" + Pay("Fay Other", "Pay for Painting After Repairs (§3500)") + "wait 300\nshow Sedan\n" +
-                "click \"Fay Other\" \"Cal Crew\" \"Assign as Mechanic\"\nwait 245\nshow Sedan\nwait 200\nshow Sedan\n"));
+                "click \"Fay Other\" \"Cal Crew\" \"Assign as Mechanic\"\nwait 5\ncancel \"Cal Crew\"\nwait 0.1\ninspect \"Cal Crew\"\nwait 240\nshow Sedan\nwait 200\nshow Sedan\n"));
             // Without a mechanic nothing moves; the paint follows the repair and brings the chosen blue.
             Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 13% Condition: 56% Cleanliness: 96% Colour: 0.50,0.50,0.52,1.000", output);
             Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 13% Condition: 100% Cleanliness: 96% Colour: 0.50,0.50,0.52,1.000", output);
             Assert.Contains("SHOW Sedan: Owner: Ann Drive Fuel: 13% Condition: 100% Cleanliness: 96% Colour: 0.08,0.18,0.83,1.000", output);
+            // The player's cancel ends the mechanic's work at once; his duty takes it up again later.
+            Assert.Contains("CANCEL: Cal Crew -> Repair Customer's Car\nINSPECT Cal Crew: on Oak Plaza; doing nothing;", output);
         }
 
         [Fact]
         public void PaintingAsksForAColourKeepsTheCustomerOnTheLotAndPutsTheColourOn()
         {
             string output = Seen(Scenario.Run(Center() + Trip("Paint Car") + "answer cancel\n" + Pay("Fay Other", "Pay for Car Painting (§3500)") +
-                "show Drive\nanswer Red\n" + Pay("Fay Other", "Pay for Car Painting (§3500)") + "show Drive\nvisit \"Ann Drive\" \"Maple Home\"\nwait 30\n" +
+                "show Drive\nanswer Red\n" + Pay("Fay Other", "Pay for Car Painting (§3500)") + "show Drive\ncancel \"Cal Crew\"\nwait 0.1\ninspect \"Cal Crew\"\nvisit \"Ann Drive\" \"Maple Home\"\nwait 30\n" +
                 "look \"Oak Plaza\"\nshow Sedan\nwait 170\nshow Sedan\nvisit \"Ann Drive\" \"Maple Home\"\nwait 30\nlook \"Oak Plaza\"\n"));
             Assert.Contains("-> cancel\nSHOW Drive: funds §10000", output);
             Assert.Contains("-> Red\nBALLOON", output);
             Assert.Contains("SHOW Drive: funds §6500", output);
+            Assert.Contains("CANCEL: Cal Crew -> Paint Customer's Car\nINSPECT Cal Crew: on Oak Plaza; doing nothing;", output);
             Assert.Contains("LOOK Oak Plaza: sims Ann Drive, Fay Other, Cal Crew;", output);
             Assert.Contains("Cleanliness: 96% Colour: 0.50,0.50,0.52,1.000", output);
             Assert.Contains("Cleanliness: 96% Colour: 0.88,0.08,0.05,1.000", output);
