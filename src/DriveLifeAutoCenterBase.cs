@@ -281,7 +281,7 @@ namespace VelvaLia.DriveLife {
                 // A retry may hand the same exact space to a different car.
                 // Never let an older timer release the current owner's claim.
                 if (parking != null && !parking.HasBeenDestroyed
-                    && object.ReferenceEquals(parking.ReservedVehicle, (IUsesParkingSpace)reservation.Car)) {
+                    && object.ReferenceEquals(parking.ReservedVehicle, reservation.Car)) {
                     parking.UnReserveSpot(reservation.Car);
                 }
             } catch {
@@ -431,8 +431,8 @@ namespace VelvaLia.DriveLife {
                     b.Append(" driverIsActor=").Append(object.ReferenceEquals(car.Driver, actor));
                     b.Append(" driverNull=").Append(car.Driver == null);
                     bool inventory = false;
-                    bool checked_ = DriveLifeController.TryGetInventoryFlag(car, out inventory);
-                    b.Append(" inventoryKnown=").Append(checked_);
+                    bool inventoryKnown = DriveLifeController.TryGetInventoryFlag(car, out inventory);
+                    b.Append(" inventoryKnown=").Append(inventoryKnown);
                     b.Append(" inventory=").Append(inventory);
                     try {
                         object action = car.RoutingComponent == null ? null : car.RoutingComponent.GetCurrentRouteAction();
@@ -451,8 +451,8 @@ namespace VelvaLia.DriveLife {
         /// falls through to the finally block, which frees the space.
         /// </summary>
         public override bool Run() {
-            Sim actor = Actor as Sim;
-            CarOwnable selectedCarOwnable = Target as CarOwnable;
+            Sim actor = Actor;
+            CarOwnable selectedCarOwnable = Target;
             Car car = selectedCarOwnable;
             if (actor == null || selectedCarOwnable == null || car == null) { return false; }
             if (!DriveLifeController.HasRegisteredAutoCenter()) {
@@ -874,8 +874,8 @@ namespace VelvaLia.DriveLife {
                         }
                         return;
                     }
-                    bool inInventoryKnown = false;
-                    try { DriveLifeController.TryGetInventoryFlag(mCar, out inInventoryKnown); } catch { }
+                    bool carInInventory = false;
+                    try { DriveLifeController.TryGetInventoryFlag(mCar, out carInInventory); } catch { }
                     float carDist2 = SquaredDistance(mCar.Position, parking.Position);
                     bool onTargetLot = object.ReferenceEquals(mCar.LotCurrent, parking.LotCurrent);
                     float actorDist2 = SquaredDistance(mActor.Position, parking.Position);
@@ -885,7 +885,7 @@ namespace VelvaLia.DriveLife {
                     // inventory.
                     bool actorNearService = object.ReferenceEquals(mActor.LotCurrent, parking.LotCurrent) || actorDist2 <= 60f * 60f;
                     bool close = (onTargetLot || carDist2 <= 50f * 50f) && actorNearService;
-                    if (inInventoryKnown && actorNearService && mRouteDone) {
+                    if (carInInventory && actorNearService && mRouteDone) {
                         close = true;
                     }
                     // nearBay is the tighter zone used for tail shortening: the car within 25
@@ -912,7 +912,7 @@ namespace VelvaLia.DriveLife {
                             + " routeDone=" + mRouteDone + " close=" + close + " dist2=" + carDist2.ToString("0.0")
                             + " actorDist2=" + actorDist2.ToString("0.0") + " driver=" + driver + " posture=" + posture
                             + " seated=" + seated + " provisional=" + mProvisionalReleaseAttempted + " still="
-                            + mStillChecks + " inventory=" + inInventoryKnown
+                            + mStillChecks + " inventory=" + carInInventory
                             + " carLot=" + (mCar.LotCurrent == null ? "none" : mCar.LotCurrent.LotId.ToString()));
                     }
                     // While the car is far and the route is still running, the watcher waits up to
@@ -950,7 +950,7 @@ namespace VelvaLia.DriveLife {
                     // A roadside exit is requested only once: the car is still stuck 6 checks
                     // after the shortening, still near the bay, with the actor driving and seated,
                     // and the car is not in inventory.
-                    if (!mRouteDone && nearBay && !inInventoryKnown && mStillChecks >= 6
+                    if (!mRouteDone && nearBay && !carInInventory && mStillChecks >= 6
                         && mProvisionalReleaseAttempted && mChecks - mProvisionalReleaseAtCheck >= 6
                         && !mRoadsideExitRequested && driver && seated) {
                         mRoadsideExitRequested = true;

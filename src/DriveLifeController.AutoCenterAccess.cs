@@ -223,11 +223,11 @@ namespace VelvaLia.DriveLife
                     // An empty job string means the interaction is not car work, so it is left in
                     // the queue.
                     if (unauthorizedJob.Length == 0) { continue; }
-                    bool visitorControl = false;
+                    bool cancelRequested = false;
                     try
                     {
                         visitor.InteractionQueue.CancelInteraction(interaction, false);
-                        visitorControl = true;
+                        cancelRequested = true;
                     }
                     catch (ResetException) { throw; }
                     catch (Exception) { }
@@ -235,7 +235,7 @@ namespace VelvaLia.DriveLife
                     // the cancel call returned.
                     Log("AUTOCENTER ACCESS BLOCK UNAUTHORIZED WORK sim=" +
                         (visitor.SimDescription == null ? "unknown" : visitor.SimDescription.SimDescriptionId.ToString()) +
-                        " job=" + unauthorizedJob + " cancelRequested=" + visitorControl);
+                        " job=" + unauthorizedJob + " cancelRequested=" + cancelRequested);
                 }
             }
             catch (ResetException) { throw; }

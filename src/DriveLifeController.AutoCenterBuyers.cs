@@ -29,7 +29,7 @@ namespace VelvaLia.DriveLife
         // is used.
         if (sim == null || sim.SimDescription == null) return true;
 
-        object[] targets = new object[] { (object)sim, sim.SimDescription };
+        object[] targets = new object[] { sim, sim.SimDescription };
         for (int i = 0; i < targets.Length; i++)
         {
             object target = targets[i];
@@ -449,8 +449,8 @@ namespace VelvaLia.DriveLife
             }
             // The same lot object list is used both to find the car at the bay and to find the
             // nearest candidate for the log.
-            GameObject[] finished = PerformanceLotObjects<GameObject>(lot);
-            if (finished == null) return;
+            GameObject[] lotObjects = PerformanceLotObjects<GameObject>(lot);
+            if (lotObjects == null) return;
             long now = SimClock.CurrentTicks;
 
             for (int i = 0; i < bays.Count; i++)
@@ -458,13 +458,13 @@ namespace VelvaLia.DriveLife
                 AutoCenterRepairBay bay = bays[i];
                 if (bay == null || bay.LotId != lot.LotId) continue;
 
-                GameObject car = AutoCenterFinishedCarAtBay(lot, bay, finished);
+                GameObject car = AutoCenterFinishedCarAtBay(lot, bay, lotObjects);
                 if (car == null)
                 {
                     // An owned AutoCenter vehicle may still be visibly on the
                     // lot after leaving its registered customer pad.  Reclaim it
                     // before any sale rejection/repeat branch can strand it.
-                    if (ReconcileAutoCenterVanishedSale(lot, bay, i, finished, now))
+                    if (ReconcileAutoCenterVanishedSale(lot, bay, i, lotObjects, now))
                     {
                         continue;
                     }
@@ -473,13 +473,12 @@ namespace VelvaLia.DriveLife
                     // the bay's pending sale.
                     string nearestInfo = "none";
                     float nearestSquared = float.MaxValue;
-                    for (int j = 0; j < finished.Length; j++)
+                    for (int j = 0; j < lotObjects.Length; j++)
                     {
-                        GameObject candidateObject = finished[j];
+                        GameObject candidateObject = lotObjects[j];
                         if (candidateObject == null || candidateObject.HasBeenDestroyed ||
                             candidateObject.LotCurrent != lot) continue;
-                        string name = candidateObject.GetType().Name;
-                        if (name.IndexOf("Fixer", StringComparison.OrdinalIgnoreCase) < 0 &&
+                        if (candidateObject.GetType().Name.IndexOf("Fixer", StringComparison.OrdinalIgnoreCase) < 0 &&
                             !(candidateObject is CarOwnable)) continue;
                         float distance = AutoCenterBayDistanceSquared(bay, candidateObject);
                         if (distance < nearestSquared)

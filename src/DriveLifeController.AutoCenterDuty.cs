@@ -392,18 +392,18 @@ namespace VelvaLia.DriveLife {
                     + " sim=" + employeeId);
                 return;
             }
-            long period = Math.Min(periods, 10737418L);
+            long paidPeriods = Math.Min(periods, 10737418L);
             // The period count is capped at 10737418 because 10737418 × 200 = 2,147,483,600, which
             // still fits in an int. The checked cast cannot overflow, and any periods above the
             // cap stay in workedTicks for later calls.
-            int amount = checked((int)(period * 200L));
+            int amount = checked((int)(paidPeriods * kAutoCenterWagePerTwoHours));
             if (amount <= 0) return;
             try {
                 household.ModifyFamilyFunds(amount);
                 // Only the time that was paid for is subtracted, so a partial period carries over
                 // to the next call. It is subtracted only after ModifyFamilyFunds succeeds, so a
                 // throwing grant does not consume the time.
-                workedTicks -= period * step;
+                workedTicks -= paidPeriods * step;
                 Log("AUTOCENTER PAYROLL GRANTED role=" + role
                     + " sim=" + employeeId
                     + " amount=" + amount

@@ -239,7 +239,7 @@ namespace VelvaLia.DriveLife
                     {
                         long duration = state.PaidServiceEndTick - state.PaidServiceStartTick;
                         float done = finished || duration <= 0L ? 1f :
-                            (float)(now - state.PaidServiceStartTick) / (float)duration;
+                            (float)(now - state.PaidServiceStartTick) / duration;
                         float value = Clamp(state.PaidServiceStartPercent +
                             (100f - state.PaidServiceStartPercent) * done);
                         if (role == 1) state.Fuel = Math.Max(state.Fuel, value);

@@ -361,7 +361,7 @@ namespace VelvaLia.DriveLife
                 return false;
             // Собираем явные значения переключателей «stencil N enabled»
             // из основного материала пресета.
-            var explicit_off = new SortedList<string, bool>();
+            var stencilStates = new SortedList<string, bool>();
             // Only stencil toggles explicitly set in the preset are passed on, so stencils turned
             // off in the preset stay off after the swap.
             Complate material;
@@ -377,8 +377,8 @@ namespace VelvaLia.DriveLife
                     if (checked_name.StartsWith("stencil ") &&
                         checked_name.EndsWith(" enabled") &&
                         bool.TryParse(value.Value, out state) &&
-                        !explicit_off.ContainsKey(value.Name))
-                        explicit_off.Add(value.Name, state);
+                        !stencilStates.ContainsKey(value.Name))
+                        stencilStates.Add(value.Name, state);
                 }
             }
             ObjectDesigner.SetObject(car.ObjectId);
@@ -386,7 +386,7 @@ namespace VelvaLia.DriveLife
             if (!swap.SetSourceObject(car.ObjectId))
                 return false;
             swap.ClearOldCompositors();
-            if (!Complate.SetupDesignSwap(swap, entry.Value, preset, false, explicit_off))
+            if (!Complate.SetupDesignSwap(swap, entry.Value, preset, false, stencilStates))
                 return false;
             swap.ApplyToObject();
             ObjectDesigner.SetPresetInfo(car.ObjectId, preset);
@@ -491,9 +491,8 @@ namespace VelvaLia.DriveLife
             while (car != null && !car.HasBeenDestroyed)
             {
                 controller = CASCompositorController.Instance;
-                bool mode = controller != null &&
-                    controller.DesignModeToolActiveOrStarting;
-                if (mode)
+                if (controller != null &&
+                    controller.DesignModeToolActiveOrStarting)
                 {
                     sawActive = true;
                     if (!sawEditor)

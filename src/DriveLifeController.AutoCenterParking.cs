@@ -143,8 +143,8 @@ namespace VelvaLia.DriveLife
         public static bool IsAutoCenterServiceParkingOccupied(ParkingSpace parking, CarOwnable incoming)
         {
             if (parking == null || parking.LotCurrent == null) return true;
-            IUsesParkingSpace driverSpaceOwner = parking.GetParkedVehicle();
-            if (driverSpaceOwner != null && !object.ReferenceEquals(driverSpaceOwner, incoming)) return true;
+            IUsesParkingSpace parkedVehicle = parking.GetParkedVehicle();
+            if (parkedVehicle != null && !object.ReferenceEquals(parkedVehicle, incoming)) return true;
 
             // Cars that have not formally parked still block a space they physically stand on.
             // This catches cars that the space's own record does not hold.

@@ -335,9 +335,9 @@ namespace VelvaLia.DriveLife
                 sAutoCenterPaintPushAt = 0L;
                 try
                 {
-                    SimDescription founder = FindAutoCenterDescription(
+                    SimDescription masterDescription = FindAutoCenterDescription(
                         sPersistedData.AutoCenterMasterId);
-                    Sim paintMaster = founder == null ? null : founder.CreatedSim;
+                    Sim paintMaster = masterDescription == null ? null : masterDescription.CreatedSim;
                     EnsureAutoCenterPersonalPaintDuty(
                         paintMaster,
                         AutoCenterLot());

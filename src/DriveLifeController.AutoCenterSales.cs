@@ -134,8 +134,8 @@ namespace VelvaLia.DriveLife
                 Lot lot = AutoCenterLot();
                 if (lot == null || car.LotCurrent != lot || buyer.LotCurrent != lot)
                     return false;
-                SimDescription fixer = FindAutoCenterFounderDescription();
-                Household household = fixer == null ? null : fixer.Household;
+                SimDescription founder = FindAutoCenterFounderDescription();
+                Household household = founder == null ? null : founder.Household;
                 if (household == null)
                 {
                     Log("AUTOCENTER SALE PAYMENT BLOCKED missing_founder_household founderId=" +
@@ -175,8 +175,8 @@ namespace VelvaLia.DriveLife
                         ? -1 : Household.ActiveHousehold.FamilyFunds;
                     int fundsBefore = household.FamilyFunds;
                     Log("AUTOCENTER SALE PAYOUT BEGIN bay=" + (i + 1) +
-                        " founder=" + fixer.SimDescriptionId +
-                        " founderName=" + fixer.FullName +
+                        " founder=" + founder.SimDescriptionId +
+                        " founderName=" + founder.FullName +
                         " founderFundsBefore=" + fundsBefore +
                         " founderHouseholdIsActive=" + founderHouseholdIsActive +
                         " activeFundsBefore=" + activeFundsBefore +
@@ -185,7 +185,7 @@ namespace VelvaLia.DriveLife
                     long expected = (long)fundsBefore + kAutoCenterFinishedCarSalePrice;
                     if (expected > int.MaxValue)
                     {
-                        Log("AUTOCENTER SALE FUNDS OVERFLOW founder=" + fixer.SimDescriptionId +
+                        Log("AUTOCENTER SALE FUNDS OVERFLOW founder=" + founder.SimDescriptionId +
                             " before=" + fundsBefore);
                         return false;
                     }
@@ -200,7 +200,7 @@ namespace VelvaLia.DriveLife
                     // proceed, so the car is never destroyed without exact payment.
                     if (fundsAfter != expected)
                     {
-                        Log("AUTOCENTER SALE FUNDS NOT CONFIRMED founder=" + fixer.SimDescriptionId +
+                        Log("AUTOCENTER SALE FUNDS NOT CONFIRMED founder=" + founder.SimDescriptionId +
                             " before=" + fundsBefore + " after=" + fundsAfter +
                             " expected=" + expected);
                         if (fundsAfter > fundsBefore)
@@ -232,14 +232,14 @@ namespace VelvaLia.DriveLife
                         try { household.ModifyFamilyFunds(-kAutoCenterFinishedCarSalePrice); }
                         catch { }
                         Log("AUTOCENTER SALE DESTROY FAILED refunded founder=" +
-                            fixer.SimDescriptionId + " car=" + sold);
+                            founder.SimDescriptionId + " car=" + sold);
                         return false;
                     }
 
                     // Bookkeeping runs only after both payment and destruction succeeded, which
                     // leaves the bay ready to be refilled.
                     bay.LastSoldObjectId = sold;
-                    bay.LastSaleFounderId = fixer.SimDescriptionId;
+                    bay.LastSaleFounderId = founder.SimDescriptionId;
                     bay.LastSaleFundsBefore = fundsBefore;
                     bay.LastSaleFundsAfter = fundsAfter;
                     bay.LastSaleTick = SimClock.CurrentTicks;
@@ -255,7 +255,7 @@ namespace VelvaLia.DriveLife
                     ScheduleAutoCenterBuyerDeparture(buyer);
                     Log("AUTOCENTER SALE PAID bay=" + (i + 1) + " car=" + sold +
                         " sim=" + buyer.SimDescription.SimDescriptionId +
-                        " founder=" + fixer.SimDescriptionId +
+                        " founder=" + founder.SimDescriptionId +
                         " amount=" + kAutoCenterFinishedCarSalePrice +
                         " founderFundsBefore=" + fundsBefore +
                         " founderFundsAfter=" + fundsAfter +
@@ -503,8 +503,7 @@ namespace VelvaLia.DriveLife
                 if (!requiredNpc) next.CancellableByPlayer = true;
                 // The game's own Test is run before any wrapping, so a refused job is never
                 // queued.
-                bool nativeTestAccepted = next.Test();
-                if (!nativeTestAccepted)
+                if (!next.Test())
                 {
                     LogAutoCenterStoreWork("NATIVE TEST REFUSED job=" + job +
                         " worker=" + worker.ObjectId + " car=" + fixerCar.ObjectId +

@@ -258,7 +258,7 @@ namespace VelvaLia.DriveLife
                     " bays=" + importedBays.Count + " turn=" + bestTurn);
                 return true;
             } catch (ResetException) { throw; }
-            catch (Exception t) { ReportErrorOnce("AUTOCENTER_LOT_BLUEPRINT_IMPORT", t); return false; }
+            catch (Exception ex) { ReportErrorOnce("AUTOCENTER_LOT_BLUEPRINT_IMPORT", ex); return false; }
         }
 
         /// <summary>
@@ -319,11 +319,10 @@ namespace VelvaLia.DriveLife
                 sPersistedData.AutoCenterServiceParkingMarkers = sSavedAutoCenterServiceParkingMarkers;
                 sAutoCenterRepairBayEmptySince.Clear(); sAutoCenterRepairBayRetryAt.Clear(); sAutoCenterRepairBaysNextCheckAt = 0L;
             }
-            bool importedBlueprint = rebindingLot;
             // The lot id must be stored before the import, because restore and later checks
             // compare against it.
             sPersistedData.AutoCenterLotId = computer.LotCurrent.LotId;
-            if (importedBlueprint) ImportPortableAutoCenterBlueprint(computer.LotCurrent);
+            if (rebindingLot) ImportPortableAutoCenterBlueprint(computer.LotCurrent);
             sPersistedData.AutoCenterFounderId = actorId;
             sPersistedData.AutoCenterFounderAge = ReadAutoCenterAge(actor.SimDescription);
             // One sim cannot hold two roles: a new founder who was the permanent mechanic or the

@@ -43,7 +43,7 @@ namespace VelvaLia.DriveLife {
                         // without a value.
                         if (field.IsStatic || field.DeclaringType.IsInstanceOfType(car)) {
                             report.Append(" = ").Append(Convert.ToString(
-                                field.GetValue(field.IsStatic ? null : (object)car),
+                                field.GetValue(field.IsStatic ? null : car),
                                 CultureInfo.InvariantCulture));
                         }
                     } catch {

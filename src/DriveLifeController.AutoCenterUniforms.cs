@@ -45,8 +45,7 @@ namespace VelvaLia.DriveLife
                     // so Invoke cannot fail on a mismatched overload.
                     if (!parameters[0].ParameterType.IsAssignableFrom(worker.GetType())) { continue; }
                     if (!parameters[1].ParameterType.IsAssignableFrom(fixerCar.GetType())) { continue; }
-                    object[] all = new object[] { worker, fixerCar, false, null };
-                    object value = method.Invoke(definition, all);
+                    object value = method.Invoke(definition, new object[] { worker, fixerCar, false, null });
                     // Only the first matching overload is tried; a non-bool or null result counts
                     // as unavailable.
                     return value is bool && (bool)value;
@@ -322,8 +321,7 @@ namespace VelvaLia.DriveLife
                 if (AutoCenterIsUniformClothingPart(part.BodyType)) { builder.AddPart(part); }
             }
             // The cache name includes the sim id so each sim gets a separate built outfit.
-            ResourceKey key = builder.CacheOutfit(kAutoCenterRepairOutfit + desc.SimDescriptionId.ToString());
-            SimOutfit finished = new SimOutfit(key);
+            SimOutfit finished = new SimOutfit(builder.CacheOutfit(kAutoCenterRepairOutfit + desc.SimDescriptionId.ToString()));
             // The built result is checked again because part removal and addition may still leave
             // no whole body.
             if (!AutoCenterOutfitHasBody(finished)) { reason = "V3 built outfit has no whole body; parts=" + AutoCenterOutfitPartSummary(finished); return false; }
@@ -357,14 +355,14 @@ namespace VelvaLia.DriveLife
                     if (wearing != null && AutoCenterWearsUniform(wearing)) { return false; }
                     desc.RemoveSpecialOutfit(nameKey);
                 }
-                SimOutfit sourceOutfit;
-                string sourceName;
-                if (!BuildAutoCenterRepairmanOutfit(desc, out sourceOutfit, out sourceName))
+                SimOutfit uniform;
+                string reason;
+                if (!BuildAutoCenterRepairmanOutfit(desc, out uniform, out reason))
                 {
-                    LogAutoCenterUniform("build" + desc.SimDescriptionId.ToString(), "AUTOCENTER UNIFORM UNAVAILABLE sim=" + desc.SimDescriptionId.ToString() + " reason=" + sourceName + " (original clothes kept)");
+                    LogAutoCenterUniform("build" + desc.SimDescriptionId.ToString(), "AUTOCENTER UNIFORM UNAVAILABLE sim=" + desc.SimDescriptionId.ToString() + " reason=" + reason + " (original clothes kept)");
                     return false;
                 }
-                outfitIndex = desc.AddSpecialOutfit(sourceOutfit, kAutoCenterRepairOutfit);
+                outfitIndex = desc.AddSpecialOutfit(uniform, kAutoCenterRepairOutfit);
                 return outfitIndex >= 0;
             }
             catch (ResetException) { throw; }

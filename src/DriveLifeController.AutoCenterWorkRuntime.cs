@@ -236,7 +236,7 @@ namespace VelvaLia.DriveLife
         /// </summary>
         private static void MaintainAutoCenterStaff()
         {
-            long _p=Talsavel.Performance.ProfileClient.Begin("DriveLife","MaintainAutoCenterStaff");
+            long profileToken=Talsavel.Performance.ProfileClient.Begin("DriveLife","MaintainAutoCenterStaff");
             try{
             try
             {
@@ -267,7 +267,7 @@ namespace VelvaLia.DriveLife
                 ReportErrorOnce("AUTOCENTER_STAFF_MAINTAIN", x);
             }
             }
-            finally{Talsavel.Performance.ProfileClient.End(_p);}
+            finally{Talsavel.Performance.ProfileClient.End(profileToken);}
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace VelvaLia.DriveLife
         /// </summary>
         private static void AutoCenterWorkUpdate()
         {
-            long _p=Talsavel.Performance.ProfileClient.Begin("DriveLife","AutoCenterWorkUpdate");
+            long profileToken=Talsavel.Performance.ProfileClient.Begin("DriveLife","AutoCenterWorkUpdate");
             try{
             if (sAutoCenterWorkRunning)
             {
@@ -403,7 +403,7 @@ MaintainAutoCenterCarSales(lot);
                 RecordPerformanceSlice("garage-work", pStart);
             }
             }
-            finally{Talsavel.Performance.ProfileClient.End(_p);}
+            finally{Talsavel.Performance.ProfileClient.End(profileToken);}
         }
 
         /// <summary>

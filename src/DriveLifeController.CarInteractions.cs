@@ -325,7 +325,7 @@ namespace VelvaLia.DriveLife
 
                     try
                     {
-                        object value = method.Invoke(pair.InteractionDefinition, new object[] { actor, (object)car, (object)pair });
+                        object value = method.Invoke(pair.InteractionDefinition, new object[] { actor, car, pair });
                         string name = value as string;
                         if (!String.IsNullOrEmpty(name))
                             return name;

@@ -513,32 +513,32 @@ namespace VelvaLia.DriveLife
 
             List<Sims3.Gameplay.Objects.Miscellaneous.BelrotixDriveLife.DriveLifeFuelCanister> cans = FuelCanistersInBag(actor);
             float carFuel = ClampFuelCanisterPercent(state.Fuel);
-            // Despite its name, this holds the running tank level. It starts at the current fuel
+            // This holds the running tank level. It starts at the current fuel
             // and rises as cans are poured.
-            float remainingCapacity = carFuel;
+            float tankLevel = carFuel;
             List<Sims3.Gameplay.Objects.Miscellaneous.BelrotixDriveLife.DriveLifeFuelCanister> consumed =
                 new List<Sims3.Gameplay.Objects.Miscellaneous.BelrotixDriveLife.DriveLifeFuelCanister>();
             // Pour the least filled canisters first.
-            for (int i = 0; i < cans.Count && remainingCapacity < 100f; i++)
+            for (int i = 0; i < cans.Count && tankLevel < 100f; i++)
             {
                 Sims3.Gameplay.Objects.Miscellaneous.BelrotixDriveLife.DriveLifeFuelCanister can = cans[i];
                 // Skip cans that left the inventory or were destroyed.
                 if (!actor.Inventory.Contains(can) || can.HasBeenDestroyed) continue;
                 float available = can.RemainingPercent;
-                float transferred = FuelCanisterTransferAmount(remainingCapacity, available);
+                float transferred = FuelCanisterTransferAmount(tankLevel, available);
                 if (transferred <= 0f) continue;
                 can.FuelRemainingPercent = Math.Max(0f, available - transferred);
                 // The running level is capped at 100 so float rounding cannot push the tank past
                 // full.
-                remainingCapacity = Math.Min(100f, remainingCapacity + transferred);
+                tankLevel = Math.Min(100f, tankLevel + transferred);
                 if (can.FuelRemainingPercent <= 0f)
                     consumed.Add(can);
             }
             // Nothing was poured, so the state stays untouched and the interaction reports
             // failure.
-            if (remainingCapacity <= carFuel) return false;
+            if (tankLevel <= carFuel) return false;
 
-            float newFuel = remainingCapacity;
+            float newFuel = tankLevel;
             state.Fuel = newFuel;
             UpdateStateIdentity(car, state, true);
             ApplyNativeTooltipName(car);

@@ -533,11 +533,11 @@ namespace VelvaLia.DriveLife
         {
             if (string.IsNullOrEmpty(value)) return "";
 
-            int eol = value.IndexOf("\nХозяин:", StringComparison.Ordinal);
-            int eo = value.IndexOf("\nOwner:", StringComparison.Ordinal);
-            if (eo >= 0 && !IsDriveLifePayload(value.Substring(eo + 1))) eo = -1;
-            if (eol < 0 || (eo >= 0 && eo < eol)) eol = eo;
-            if (eol >= 0) return value.Substring(0, eol);
+            int cut = value.IndexOf("\nХозяин:", StringComparison.Ordinal);
+            int englishCut = value.IndexOf("\nOwner:", StringComparison.Ordinal);
+            if (englishCut >= 0 && !IsDriveLifePayload(value.Substring(englishCut + 1))) englishCut = -1;
+            if (cut < 0 || (englishCut >= 0 && englishCut < cut)) cut = englishCut;
+            if (cut >= 0) return value.Substring(0, cut);
             return value;
         }
 

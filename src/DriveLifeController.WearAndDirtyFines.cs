@@ -287,7 +287,7 @@ namespace VelvaLia.DriveLife
             // Pays as much of the debt as current funds allow. For example, debt 600 with funds
             // 250 gives 250, and debt 100 with funds 250 gives 100. The result always fits in an
             // int because it is at most funds.
-            return (int)Math.Min(debt, (long)funds);
+            return (int)Math.Min(debt, funds);
         }
 
         private static DirtyFineHouseholdAccount FindDirtyFineAccount(Household household, bool create)
@@ -399,7 +399,7 @@ namespace VelvaLia.DriveLife
                 // payment 250 and funds 900 after the throw, 100 is recorded. Debt is reduced only
                 // by what actually left the account.
                 try { household.ModifyFamilyFunds(-payment); actual = payment; }
-                catch (Exception ex) { actual = (int)Math.Max(0L, Math.Min((long)payment, (long)funds - (long)household.FamilyFunds)); Log("DIRTY_FINE COLLECTION_ERROR " + ex.ToString()); }
+                catch (Exception ex) { actual = (int)Math.Max(0L, Math.Min(payment, (long)funds - household.FamilyFunds)); Log("DIRTY_FINE COLLECTION_ERROR " + ex.ToString()); }
             }
             finally { account.UnpaidDirtyCarFines = Math.Max(0L, account.UnpaidDirtyCarFines - actual); sDirtyFineCollecting = false; }
             if (actual > 0)
@@ -428,7 +428,7 @@ namespace VelvaLia.DriveLife
                 // The clamp keeps the sum from overflowing: 9223372036854775557 + 250 =
                 // 9223372036854775807, which is long.MaxValue. A negative stored debt is raised to
                 // 0 before the fine is added.
-                account.UnpaidDirtyCarFines = Math.Min(9223372036854775557L, Math.Max(0L, account.UnpaidDirtyCarFines)) + 250L;
+                account.UnpaidDirtyCarFines = Math.Min(9223372036854775557L, Math.Max(0L, account.UnpaidDirtyCarFines)) + DirtyCarFineAmount;
                 state.DirtyFineIssued = true;
                 state.LastDirtyFineTick = now;
                 int paid = CollectDirtyFineDebt(household, false);

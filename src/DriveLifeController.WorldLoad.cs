@@ -856,8 +856,8 @@ namespace VelvaLia.DriveLife
                 {
                     try
                     {
-                        Lot a = Household.ActiveHouseholdLot;
-                        relevant = a != null && object.ReferenceEquals(car.LotCurrent, a);
+                        Lot activeLot = Household.ActiveHouseholdLot;
+                        relevant = activeLot != null && object.ReferenceEquals(car.LotCurrent, activeLot);
                     }
                     catch { }
                 }

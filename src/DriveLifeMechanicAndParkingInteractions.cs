@@ -143,7 +143,7 @@ namespace VelvaLia.DriveLife
     public sealed class DriveLifeParkingAssignFuel : DriveLifeParkingRoleInteraction
     {
         /// <summary>
-        /// Refueling role, matched by DriveLifeParkingTransferFuel's value.
+        /// Refueling role, matched by DriveLifeTransferParkingFuel's value.
         /// </summary>
         protected override int Role { get { return 1; } }
 

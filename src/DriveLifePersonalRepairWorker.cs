@@ -139,11 +139,11 @@ namespace VelvaLia.DriveLife
         private static Vector3 NormalizeFlat(Vector3 value, Vector3 fallback)
         {
             Vector3 result = new Vector3(value.x, 0f, value.z);
-            float length = (float)Math.Sqrt((double)(result.x * result.x + result.z * result.z));
+            float length = (float)Math.Sqrt(result.x * result.x + result.z * result.z);
             if (length <= 0.0001f)
             {
                 result = new Vector3(fallback.x, 0f, fallback.z);
-                length = (float)Math.Sqrt((double)(result.x * result.x + result.z * result.z));
+                length = (float)Math.Sqrt(result.x * result.x + result.z * result.z);
                 if (length <= 0.0001f) return new Vector3(1f, 0f, 0f);
             }
             result.x /= length;
@@ -338,7 +338,7 @@ namespace VelvaLia.DriveLife
                 }
                 float dx = Actor.Position.x - Target.Position.x;
                 float dz = Actor.Position.z - Target.Position.z;
-                float distance = (float)Math.Sqrt((double)(dx * dx + dz * dz));
+                float distance = (float)Math.Sqrt(dx * dx + dz * dz);
                 DriveLifeController.LogAutoCenterPersonalRepair("ARRIVED car=" + Target.ObjectId + " distance=" + distance.ToString("0.00", CultureInfo.InvariantCulture));
                 // Work only begins after arrival, so a failed route never starts the repair.
                 if (!DriveLifeController.BeginAutoCenterPersonalRepairWork(Target)) return false;

@@ -1350,7 +1350,7 @@ namespace VelvaLia.DriveLife
       bool accepted;
       try
       {
-        accepted = Sim.MakeSimGoHomeInCarOrBoat(actor, atHome ? null : (IOwnableVehicle)car,
+        accepted = Sim.MakeSimGoHomeInCarOrBoat(actor, atHome ? null : car,
           false, GetPriority());
       }
       catch
@@ -1703,8 +1703,7 @@ namespace VelvaLia.DriveLife
       Household household = actor.Household;
       if (household == null || household.SharedFamilyInventory == null || household.SharedFamilyInventory.Inventory == null)
         return false;
-      object inventory = household.SharedFamilyInventory.Inventory;
-      return TryInvokeInventoryRemove(inventory, car);
+      return TryInvokeInventoryRemove(household.SharedFamilyInventory.Inventory, car);
     }
 
     internal static bool TryRemoveCarFromSimInventory(Sim actor, CarOwnable car)
@@ -1891,8 +1890,7 @@ namespace VelvaLia.DriveLife
           {
             // Bit boolSeen of the variant feeds the boolSeen-th bool parameter. Variant 2 (binary
             // 10) passes false to the first bool and true to the second.
-            bool value = (boolVariant & (1 << boolSeen)) != 0;
-            args[i] = value;
+            args[i] = (boolVariant & (1 << boolSeen)) != 0;
             boolSeen++;
           }
           else if (pt == typeof(int))

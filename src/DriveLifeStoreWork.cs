@@ -236,7 +236,7 @@ namespace VelvaLia.DriveLife
             foreach (Sim user in users)
             {
                 if (user == null || ReferenceEquals(user, Actor)) continue;
-                bool completedEmployeeAction = false;
+                bool runsCompatibleJob = false;
                 List<InteractionInstance> actions =
                     DriveLifeController.AutoCenterRunningInteractions(user);
                 for (int i = 0; i < actions.Count; i++)
@@ -250,11 +250,11 @@ namespace VelvaLia.DriveLife
                         continue;
                     }
                     if (running.EngineWork == EngineWork) return false;
-                    completedEmployeeAction = true;
+                    runsCompatibleJob = true;
                 }
                 // A user with no matching cooperative job is doing something else with the car, so
                 // sharing is refused.
-                if (!completedEmployeeAction) return false;
+                if (!runsCompatibleJob) return false;
             }
             return true;
         }
