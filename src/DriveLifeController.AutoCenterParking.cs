@@ -318,8 +318,6 @@ namespace VelvaLia.DriveLife
                 Notify(DriveText.L("Drive Life: назначение парковки изменилось. Проверь метки мест.", "Drive Life: the parking assignment has changed. Check the space labels."), true);
                 return false;
             }
-            Vector3 sourcePosition = car.Position;
-            Vector3 destinationPosition = dest.Position;
             // A move onto the same space is refused as a non-error notice.
             if (object.ReferenceEquals(source, dest) || object.ReferenceEquals(dest.GetParkedVehicle(), car)) { Notify(DriveText.L("Drive Life: автомобиль уже находится на выбранной парковке.", "Drive Life: the car is already in the selected parking space."), false); return false; }
             if (IsAutoCenterServiceParkingOccupied(dest, car)) { Notify(DriveText.L("Drive Life: выбранное парковочное место занято.", "Drive Life: the selected parking space is occupied."), true); return false; }

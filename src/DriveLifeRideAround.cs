@@ -233,20 +233,19 @@ namespace VelvaLia.DriveLife
 
     public override bool Run()
     {
-      CarOwnable targetOwnable = Target;
       Sim actor = Actor;
-      CarOwnable car = targetOwnable;
-      if (targetOwnable == null || actor == null || car == null)
+      CarOwnable car = Target;
+      if (car == null || actor == null)
         return false;
       // A car already driven by a different sim is refused. The actor may already be seated as
       // driver.
       if (car.Driver != null && !ReferenceEquals(car.Driver, actor))
         return false;
-      if (!DriveLifeController.CanStartNormalTrip(targetOwnable))
+      if (!DriveLifeController.CanStartNormalTrip(car))
         return false;
       // Every ride starts at speed level 2, whatever level was left from the last ride.
-      if (DriveLifeController.GetRideSpeedLevel(targetOwnable) != 2)
-        DriveLifeController.SetRideSpeedLevel(targetOwnable, 2);
+      if (DriveLifeController.GetRideSpeedLevel(car) != 2)
+        DriveLifeController.SetRideSpeedLevel(car, 2);
 
       bool driver = false;
       try
